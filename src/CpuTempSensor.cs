@@ -61,7 +61,7 @@ internal static class CpuTempSensor {
         string dll;
         try {
             say("CPU 부하 테스트 준비 중... (CPU 온도: LibreHardwareMonitor 받기)");
-            dll = TestTools.Prepare(Lhm);
+            dll = TestTools.Prepare(Lhm, null);
         } catch (Exception e) { return "LHM 받기 실패 — " + e.Message; }
         bool rebootNeeded;
         string drv = EnsureDriverCore(delegate() {
@@ -159,7 +159,7 @@ internal static class CpuTempSensor {
     private static string InstallPawnIo(out bool reboot) {
         reboot = false;
         string setup;
-        try { setup = TestTools.Prepare(PawnIoSetup); } catch (Exception e) { return "PawnIO 설치 파일 받기 실패 — " + e.Message; }
+        try { setup = TestTools.Prepare(PawnIoSetup, null); } catch (Exception e) { return "PawnIO 설치 파일 받기 실패 — " + e.Message; }
         try {
             var psi = new ProcessStartInfo(setup, "-install -silent") {
                 UseShellExecute = false, CreateNoWindow = true,

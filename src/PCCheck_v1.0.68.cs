@@ -319,13 +319,13 @@ namespace PcCheck
             bool gotSingle = AutoRun.TakeInstance(Handoff.Pending != null ? 60000 : updatedChild ? (hidden ? 20000 : 2000) : 0);
             // Only a visible, non-handoff launch may replace older instances, and then it waits up
             // to 10 s for the lock.
-            if (!gotSingle && !hidden && !Handoff.Pending.HasValue && Updater.ReplaceOldInstances())
+            if (!gotSingle && !hidden && Handoff.Pending == null && Updater.ReplaceOldInstances())
                 gotSingle = AutoRun.TakeInstance(10000);
             if (!gotSingle)
             {
                 // The losing copy asks the running one to show its window, unless it was meant to
                 // stay hidden.
-                if (!hidden && !Handoff.Pending.HasValue && Array.IndexOf(args, "/tray") < 0) AutoRun.SignalShow();
+                if (!hidden && Handoff.Pending == null && Array.IndexOf(args, "/tray") < 0) AutoRun.SignalShow();
                 return 0;
             }
 
