@@ -1479,7 +1479,7 @@ namespace PcCheck
                 ? new Row("네트워크", "공유기 응답", "기본 게이트웨이 없음 — 인터넷에 연결할 수 없음", St.Bad)
                 : PingRow("네트워크", "공유기 응답 (" + want + ")", want.ToString(), 10));
             // 100 ms is the slow threshold for the internet ping, against 10 ms for the router.
-            rows.Add(PingRow("네트워크", "인터넷 응답 (8.8.8.8)", "8.8.8.8", 100));
+            rows.Add(PingRow("네트워크", "인터넷 응답 (" + InternetHost + ")", InternetHost, 100));
 
             var dnsSw = Stopwatch.StartNew();
             try { Dns.GetHostAddresses("www.google.com"); var ms = dnsSw.ElapsedMilliseconds; rows.Add(new Row("네트워크", "DNS 조회", "정상 (" + ms + " ms)", ms > 1000 ? St.Warn : St.Ok)); }
@@ -1614,6 +1614,9 @@ namespace PcCheck
             if (mbps < 1000) return mbps + " Mbps";
             return (mbps / 1000.0).ToString("0.#") + " Gbps";
         }
+
+        // 인터넷 응답을 확인할 주소 — PCCHECK_INTERNET_HOST 로 바꿀 수 있다(기본 8.8.8.8).
+        internal static string InternetHost { get { return Environment.GetEnvironmentVariable("PCCHECK_INTERNET_HOST") ?? "8.8.8.8"; } }
 
         static Row PingRow(string g, string item, string host, int slowMs)
         {
