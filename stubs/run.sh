@@ -6,7 +6,8 @@
 # "The same place": a network namespace (pcc-pc) whose only neighbour is a second namespace
 # (pcc-gw) that is its default gateway and its "internet" host, so nothing leaves this machine;
 # Xvfb when there is no display; the stand-in Windows folder (a copy of stubs/windows under
-# $PCC_STATE) as SystemRoot, and a stand-in Program Files beside it.
+# $PCC_STATE) as SystemRoot, a stand-in Program Files beside it, and the stand-in machine (a copy
+# of stubs/machine: event logs, WMI data, devices) named by PCC_MACHINE.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd); top=$(dirname "$here")
 export PCC_STATE=${PCC_STATE:-/tmp/pccheck}
@@ -33,6 +34,8 @@ printf 'nameserver %s\n' $INET > /etc/netns/pcc-pc/resolv.conf
 
 mkdir -p "$PCC_STATE/Program Files"
 [ -d "$PCC_STATE/Windows" ] || cp -r "$here/windows" "$PCC_STATE/Windows"
+[ -d "$PCC_STATE/machine" ] || cp -r "$here/machine" "$PCC_STATE/machine"
+export PCC_MACHINE=${PCC_MACHINE:-$PCC_STATE/machine}
 export SystemRoot="$PCC_STATE/Windows" windir="$PCC_STATE/Windows" ProgramFiles="$PCC_STATE/Program Files"
 export PCCHECK_INTERNET_HOST=$INET MONO_IOMAP=all
 
