@@ -264,8 +264,10 @@ namespace System.Management
 
         static string Quote(string a) { return a.Length == 0 || a.Contains(" ") ? "\"" + a + "\"" : a; }
 
+        // Processes run for another stand-in machine (another PCC_MACHINE) are on that machine, not this one.
         static IEnumerable<Dictionary<string, object>> Processes()
         {
+            string machine = "PCC_MACHINE=" + Environment.GetEnvironmentVariable("PCC_MACHINE");
             foreach (string dir in Directory.GetDirectories("/proc"))
             {
                 uint pid;
@@ -274,8 +276,10 @@ namespace System.Management
                 string exe, name;
                 try
                 {
+                    exe = Link(dir + "/exe");                             // null for kernel threads
+                    string other = exe == null ? null : File.ReadAllText(dir + "/environ").Split('\0').FirstOrDefault(v => v.StartsWith("PCC_MACHINE=", StringComparison.Ordinal));
+                    if ((other ?? "PCC_MACHINE=") != machine) continue;
                     argv = File.ReadAllText(dir + "/cmdline").Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
-                    exe = Link(dir + "/exe");
                     name = exe != null ? Path.GetFileName(exe) : File.ReadAllText(dir + "/comm").Trim();
                 }
                 catch { continue; }                                       // exited meanwhile
