@@ -1696,7 +1696,7 @@ namespace PcCheck {
             List<DiskTarget> targets = Checks.DiskTargets();
             if (targets.Count == 0) { MessageBox.Show(this, "테스트할 저장장치를 찾지 못했습니다.", "저장장치 테스트", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             // 시스템(부팅) 디스크를 기본 선택으로
-            string sys = Path.GetPathRoot(Environment.SystemDirectory).TrimEnd('\\');
+            string sys = Path.GetPathRoot(Secure.SystemDir).TrimEnd('\\');
             DiskTarget target;
             // sys is the system drive without its trailing backslash (for example "C:\" becomes
             // "C:"), passed in as the default selection.
