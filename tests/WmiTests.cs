@@ -75,6 +75,15 @@ namespace PcCheck
         }
 
         [Fact(Skip = NeedsEventLog)]
+        public void WithoutTheStorageNamespaceDiskDrivesAreListed()
+        {
+            Machine("'root\\\\cimv2': {'Win32_DiskDrive': [{'Model': 'Old Disk', 'Size': 500107862016, 'Status': 'Pred Fail'}]}");
+            Row disk = Run("저장장치").Single(r => r.Item == "Old Disk");
+            Assert.Equal("465.8 GB · 상태 Pred Fail", disk.Value);
+            Assert.Equal(St.Warn, disk.Status);
+        }
+
+        [Fact(Skip = NeedsEventLog)]
         public void ModulesAtDifferentSpeedsAreWarned()
         {
             Machine("'root\\\\cimv2': {" +
