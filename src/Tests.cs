@@ -10,8 +10,260 @@ namespace PcCheck
         internal static List<Row> Cpu(int seconds, Action<int, string> progress, CancellationToken ct) { throw new NotImplementedException(); }
         internal static List<Row> Gpu(int seconds, Action<int, string> progress, CancellationToken ct) { throw new NotImplementedException(); }
         internal static List<Row> PcieLoad(int seconds, Action<int, string> progress, CancellationToken ct) { throw new NotImplementedException(); }
-        internal static List<Row> Memory(Action<int, string> progress, CancellationToken ct) { throw new NotImplementedException(); }
-        internal static List<Row> Disk(DiskTarget target, Action<int, string> progress, CancellationToken ct) { throw new NotImplementedException(); }
+        // 메모리 테스트 — OS가 보고하는 여유 메모리(PC가 계속 반응하도록 전체의 10%, 최소 1GB는 남김)를
+        // 64MB 조각으로 잡아 패턴마다 모두 쓴 뒤 모두 다시 읽어 비교한다.
+        internal static List<Row> Memory(Action<int, string> progress, CancellationToken ct)
+        {
+            const string G = Groups.Test;
+            long total, avail;
+            if (!MemTest.Status(out total, out avail))
+                return new List<Row> { new Row(G, "메모리 테스트", "여유 메모리를 확인하지 못함", St.Warn) };
+            long keep = Math.Max(total / 10, 1L << 30);
+            long want = Math.Max(0, avail - keep);
+            var chunks = new List<IntPtr>();
+            var where = new List<string>();
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            long errors = 0;
+            int passes = 0, np = MemTest.Patterns.Length;
+            try
+            {
+                if (progress != null) progress(0, "메모리 확보 중...");
+                while ((chunks.Count + 1) * MemTest.Chunk <= want && !ct.IsCancellationRequested)
+                {
+                    // The OS may refuse part of what it reported free; the test then uses what it got.
+                    try { chunks.Add(System.Runtime.InteropServices.Marshal.AllocHGlobal((IntPtr)MemTest.Chunk)); }
+                    catch (OutOfMemoryException) { break; }
+                }
+                int steps = Math.Max(1, 2 * np * chunks.Count), step = 0;
+                for (int k = 0; k < np && !ct.IsCancellationRequested; k++)
+                {
+                    for (int phase = 0; phase < 2 && !ct.IsCancellationRequested; phase++)
+                    {
+                        for (int c = 0; c < chunks.Count && !ct.IsCancellationRequested; c++, step++)
+                        {
+                            if (progress != null) progress(step * 100 / steps, "메모리 테스트 — 패턴 " + (k + 1) + "/" + np + (phase == 0 ? " 쓰기" : " 비교") + " · 오류 " + errors);
+                            unsafe
+                            {
+                                var p = (ulong*)chunks[c];
+                                ulong seed = 0x9E3779B97F4A7C15UL * (ulong)(c + 1);
+                                if (phase == 0) MemTest.Fill(p, MemTest.Chunk / 8, k, seed);
+                                else errors += MemTest.Compare(p, MemTest.Chunk / 8, k, seed, c * MemTest.Chunk, where);
+                            }
+                        }
+                    }
+                    if (!ct.IsCancellationRequested) passes++;
+                }
+            }
+            finally
+            {
+                foreach (IntPtr p in chunks) System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
+            }
+            bool stopped = ct.IsCancellationRequested;
+            long bytes = chunks.Count * MemTest.Chunk;
+            string tested = Checks.Size(bytes) + " 검사";
+            var rows = new List<Row>();
+            if (errors > 0)
+                rows.Add(new Row(G, "메모리 테스트", "오류 " + errors + "곳 — " + tested + (stopped ? " (중지됨)" : "") + " · 메모리 불량 의심, Windows 메모리 진단으로 확인 권장", St.Bad)
+                {
+                    Details = "틀린 곳 (최대 20곳)" + Environment.NewLine + string.Join(Environment.NewLine, where)
+                });
+            else if (bytes == 0 && !stopped)
+                rows.Add(new Row(G, "메모리 테스트", "검사할 여유 메모리가 없음 (여유 " + Checks.Size(avail) + ", " + Checks.Size(keep) + "은 남겨 둠)", St.Warn));
+            else
+                rows.Add(new Row(G, "메모리 테스트", "오류 없음 — " + tested + (stopped ? " (중지됨 — 일부만 검사)" : ""), stopped ? St.Info : St.Ok));
+            rows.Add(new Row(G, "  검사 용량", Checks.Size(bytes) + " (여유 " + Checks.Size(avail) + " 중 " + Checks.Size(keep) + "은 남겨 둠 · 전체 " + Checks.Size(total) + ")", St.Info));
+            rows.Add(new Row(G, "  패스", passes + "/" + np + " (패턴 " + string.Join("·", MemTest.Patterns) + ")", St.Info));
+            rows.Add(new Row(G, "  소요 시간", sw.Elapsed.TotalSeconds.ToString("0") + "초", St.Info));
+            return rows;
+        }
+        // 저장장치 테스트 — SMART·신뢰성 카운터와 최근 30일 디스크 오류 기록, 장치 전체에 고르게 뽑은 블록의
+        // 읽기 전용 표면 검사와 임의 읽기, 쓸 수 있는 볼륨이 있으면 임시 파일(최대 1GB) 쓰기/다시 읽기.
+        internal static List<Row> Disk(DiskTarget t, Action<int, string> progress, CancellationToken ct)
+        {
+            const string G = Groups.Test;
+            const int SurfaceN = 1000, RandomN = 500, BlockMax = 1 << 20, FileBlock = 4 << 20;
+            const double SlowMs = 200, PhaseSec = 60;   // 1MB 블록 200ms 이상(5MB/s 미만)이면 느린 곳
+            var rows = new List<Row>();
+            var s = new DiskSignals();
+            if (progress != null) progress(0, "SMART·오류 기록 확인 중...");
+            Checks.FillDiskSmart(s, t.Number);
+            Row errRow;
+            try
+            {
+                int n;
+                s.IoErrors = Checks.DiskErrorCounts().TryGetValue(t.Number.ToString(), out n) ? n : 0;
+                errRow = Checks.DiskErrorRow(t.Number);
+            }
+            catch (Exception e)
+            {
+                errRow = new Row(G, "Windows 디스크 오류 기록 — 디스크 " + t.Number, "읽지 못함: " + e.Message, St.Info);
+            }
+
+            // 표면·임의 읽기 — 섹터 단위로 맞춘 위치와 길이
+            int sector = t.Sector > 0 ? t.Sector : 512;
+            int blk = BlockMax / sector * sector, rnd = Math.Max(4096 / sector, 1) * sector;
+            string surfaceWhy = null, randomText = null;
+            var failAt = new List<string>();
+            int surfaceDone = 0, rndDone = 0;
+            double rndSum = 0;
+            int err;
+            using (RawDisk raw = RawDisk.Open(@"\\.\PhysicalDrive" + t.Number, Math.Max(blk, rnd), out err))
+            {
+                long size = raw == null ? 0 : t.Size > 0 ? t.Size : raw.Length();
+                if (raw == null) surfaceWhy = "디스크를 열지 못함 (" + (err == 5 ? "관리자 권한 필요" : "오류 " + err) + ")";
+                else if (size < blk) surfaceWhy = "디스크 크기를 알 수 없음";
+                else
+                {
+                    s.MinMBs = double.MaxValue;
+                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    for (int i = 0; i < SurfaceN && !ct.IsCancellationRequested && sw.Elapsed.TotalSeconds < PhaseSec; i++, surfaceDone++)
+                    {
+                        if (progress != null) progress(5 + i * 45 / SurfaceN, "표면 읽기 검사 중... " + i + "/" + SurfaceN + " · 실패 " + s.ReadFails);
+                        long at = (size - blk) / (SurfaceN - 1) * i / sector * sector;
+                        double ms;
+                        if (!raw.Read(at, blk, out ms))
+                        {
+                            s.ReadFails++;
+                            if (failAt.Count < 30) failAt.Add("오프셋 " + at.ToString("N0") + " (" + Checks.Size(at) + ") · 오류 " + raw.LastError);
+                            continue;
+                        }
+                        s.OkBlocks++;
+                        if (ms >= SlowMs) s.SlowBlocks++;
+                        s.MaxLatMs = Math.Max(s.MaxLatMs, ms);
+                        s.MinMBs = Math.Min(s.MinMBs, blk / 1048576.0 / Math.Max(ms, 0.001) * 1000);
+                    }
+                    s.HasSurface = surfaceDone > 0;
+                    if (s.OkBlocks == 0) s.MinMBs = double.NaN;
+
+                    var rng = new Random();
+                    s.RndMaxMs = 0;
+                    sw.Restart();
+                    for (int i = 0; i < RandomN && !ct.IsCancellationRequested && sw.Elapsed.TotalSeconds < PhaseSec; i++, rndDone++)
+                    {
+                        if (progress != null) progress(50 + i * 10 / RandomN, "임의 읽기 검사 중... " + i + "/" + RandomN);
+                        long at = (long)(rng.NextDouble() * ((size - rnd) / rnd)) * rnd;
+                        double ms;
+                        if (!raw.Read(at, rnd, out ms)) { s.RndFails++; continue; }
+                        rndSum += ms;
+                        s.RndMaxMs = Math.Max(s.RndMaxMs, ms);
+                    }
+                    s.HasRandom = rndDone > 0;
+                    if (rndDone > s.RndFails) s.RndAvgMs = rndSum / (rndDone - s.RndFails);
+                    if (s.HasRandom) randomText = rndDone + "회 × " + rnd / 1024 + "KB · 평균 " + (double.IsNaN(s.RndAvgMs) ? "-" : s.RndAvgMs.ToString("0.0"))
+                        + "ms · 최대 " + s.RndMaxMs.ToString("0.0") + "ms · 실패 " + s.RndFails;
+                }
+            }
+
+            // 임시 파일 쓰기/읽기 — 드라이브 문자가 없으면 잠시 붙인다 (끝나면 해제)
+            string fileText = null;
+            St fileSt = St.Info;
+            var fileWhere = new List<string>();
+            if (!ct.IsCancellationRequested)
+            {
+                TempMount tm = null;
+                string root = t.VolumeRoot, why = null;
+                if (root == null)
+                {
+                    try { tm = Checks.TryTempMount(t.Number); root = tm.Root; why = tm.Error; }
+                    catch (Exception e) { why = "임시 마운트를 하지 못함: " + e.Message; }
+                }
+                try
+                {
+                    fileText = root == null ? "하지 않음 — " + why + " · 읽기 전용 표면 검사만 함"
+                        : WriteReadCheck(root, FileBlock, progress, ct, fileWhere, out fileSt);
+                }
+                finally
+                {
+                    if (tm != null) tm.Dispose();
+                }
+            }
+
+            bool stopped = ct.IsCancellationRequested;
+            DiskVerdict v = Checks.EvaluateDisk(s);
+            rows.Add(new Row(G, "저장장치 테스트 — 디스크 " + t.Number + " · " + t.Name, v.Conclusion + (stopped ? " (중지됨 — 일부만 검사)" : ""),
+                stopped && v.Status == St.Ok ? St.Info : v.Status));
+            rows.Add(new Row(G, "  권장 용도", v.Suitability, v.SuitStatus));
+            if (v.Reasons.Count > 0) rows.Add(new Row(G, "  판정 근거", string.Join(", ", v.Reasons), v.Status));
+            rows.Add(new Row(G, "  SMART", SmartText(s), St.Info));
+            rows.Add(errRow);
+            rows.Add(surfaceWhy != null
+                ? new Row(G, "  표면 검사", "하지 못함 — " + surfaceWhy, St.Info)
+                : new Row(G, "  표면 검사", surfaceDone + "곳 × " + blk / 1024 + "KB (디스크 전체에 고르게) · 실패 " + s.ReadFails + " · 느린 곳 " + s.SlowBlocks
+                    + " · 최대 " + s.MaxLatMs.ToString("0") + "ms · 최저 " + (double.IsNaN(s.MinMBs) ? "-" : s.MinMBs.ToString("0.0")) + " MB/s", s.ReadFails > 0 ? St.Bad : St.Info)
+                { Details = failAt.Count > 0 ? "읽기 실패 위치 (최대 30곳)" + Environment.NewLine + string.Join(Environment.NewLine, failAt) : null });
+            if (randomText != null) rows.Add(new Row(G, "  임의 읽기", randomText, s.RndFails > 0 ? St.Bad : St.Info));
+            if (fileText != null) rows.Add(new Row(G, "  임시 파일 쓰기/읽기", fileText, fileSt)
+                { Details = fileWhere.Count > 0 ? "다르게 읽힌 곳 (최대 20곳)" + Environment.NewLine + string.Join(Environment.NewLine, fileWhere) : null });
+            return rows;
+        }
+
+        static string SmartText(DiskSignals s)
+        {
+            if (s.Health < 0) return "읽지 못함 — Windows에서 이 디스크의 상태 정보를 얻지 못함";
+            var parts = new List<string> { "건강 상태 " + (s.Health == 0 ? "정상" : s.Health == 1 ? "주의" : s.Health == 2 ? "불량" : "알 수 없음") };
+            if (s.TempC > 0) parts.Add("온도 " + s.TempC + "°C");
+            if (s.IsSsd && s.Wear >= 0) parts.Add("수명 사용량 " + s.Wear + "%");
+            if (s.UncorrRead >= 0) parts.Add("복구 불가 읽기 오류 " + s.UncorrRead + "건");
+            if (s.UncorrWrite >= 0) parts.Add("복구 불가 쓰기 오류 " + s.UncorrWrite + "건");
+            return string.Join(" · ", parts);
+        }
+
+        // root 에 임시 파일을 써서(쓰기 직후 디스크로) 캐시 없이 다시 읽고 비교한다. 파일은 어떤 경우에도 지운다.
+        static string WriteReadCheck(string root, int block, Action<int, string> progress, CancellationToken ct, List<string> where, out St status)
+        {
+            status = St.Info;
+            string file = System.IO.Path.Combine(root, "PCCheck-disktest-" + Guid.NewGuid().ToString("N") + ".tmp");
+            long blocks;
+            try { blocks = Math.Min(1L << 30, new System.IO.DriveInfo(root).AvailableFreeSpace / 2) / block; }
+            catch (Exception e) { return "하지 못함 — 여유 공간을 확인하지 못함: " + e.Message; }
+            if (blocks < 16) return "하지 않음 — 여유 공간 부족";
+            long bad = 0;
+            double writeSec, readSec;
+            try
+            {
+                var data = new byte[block];
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+                using (var fs = new System.IO.FileStream(file, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None, 4096, System.IO.FileOptions.WriteThrough))
+                {
+                    for (long b = 0; b < blocks; b++)
+                    {
+                        if (ct.IsCancellationRequested) return null;
+                        if (progress != null) progress(60 + (int)(b * 20 / blocks), "임시 파일 쓰기 중... " + Checks.Size(b * block) + " / " + Checks.Size(blocks * block));
+                        unsafe { fixed (byte* p = data) MemTest.Fill((ulong*)p, block / 8, 3, 0x9E3779B97F4A7C15UL * (ulong)(b + 1)); }
+                        fs.Write(data, 0, block);
+                    }
+                    fs.Flush(true);
+                }
+                writeSec = sw.Elapsed.TotalSeconds;
+                int err;
+                sw.Restart();
+                using (RawDisk r = RawDisk.Open(file, block, out err))
+                {
+                    if (r == null) return "하지 못함 — 임시 파일을 다시 열지 못함 (오류 " + err + ")";
+                    for (long b = 0; b < blocks; b++)
+                    {
+                        if (ct.IsCancellationRequested) return null;
+                        if (progress != null) progress(80 + (int)(b * 20 / blocks), "임시 파일 다시 읽는 중... " + Checks.Size(b * block) + " / " + Checks.Size(blocks * block));
+                        double ms;
+                        if (!r.Read(b * block, block, out ms)) { bad += block / 8; if (where.Count < 20) where.Add("오프셋 " + (b * block).ToString("N0") + " · 읽기 실패 (오류 " + r.LastError + ")"); continue; }
+                        unsafe { bad += MemTest.Compare((ulong*)r.Buffer, block / 8, 3, 0x9E3779B97F4A7C15UL * (ulong)(b + 1), b * block, where); }
+                    }
+                }
+                readSec = sw.Elapsed.TotalSeconds;
+            }
+            catch (Exception e)
+            {
+                return "하지 못함 — " + e.Message;
+            }
+            finally
+            {
+                try { System.IO.File.Delete(file); } catch { }
+            }
+            double mb = blocks * (double)block / 1048576;
+            string text = Checks.Size(blocks * block) + " · 쓰기 " + (mb / writeSec).ToString("0") + " MB/s · 읽기 " + (mb / readSec).ToString("0") + " MB/s";
+            status = bad > 0 ? St.Bad : St.Ok;
+            return bad > 0 ? text + " · 손상 " + bad + "곳 (8바이트 단위) — 쓴 데이터와 다르게 읽힘" : text + " · 손상 없음";
+        }
         internal static List<Row> NetSpeed(Action<int, string> progress, CancellationToken ct) { throw new NotImplementedException(); }
         internal static List<Row> NetStability(int seconds, Action<int, string> progress, CancellationToken ct) { throw new NotImplementedException(); }
         internal static List<Row> Sfc(Action<int, string> progress, CancellationToken ct) { throw new NotImplementedException(); }

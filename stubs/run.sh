@@ -36,6 +36,18 @@ mkdir -p "$PCC_STATE/Program Files"
 [ -d "$PCC_STATE/Windows" ] || cp -r "$here/windows" "$PCC_STATE/Windows"
 [ -d "$PCC_STATE/machine" ] || cp -r "$here/machine" "$PCC_STATE/machine"
 export PCC_MACHINE=${PCC_MACHINE:-$PCC_STATE/machine}
+# The machine's disks: sparse images of the sizes in disks.txt ("N BYTES" a line), read through
+# \\.\PhysicalDriveN by the kernel32 stand-in.
+mkdir -p "$PCC_MACHINE/disks"
+while read -r n size; do
+  [ -e "$PCC_MACHINE/disks/PhysicalDrive$n.img" ] || truncate -s "$size" "$PCC_MACHINE/disks/PhysicalDrive$n.img"
+done < <(grep -E '^[0-9]+ [0-9]+' "$PCC_MACHINE/disks.txt" 2>/dev/null || true)
+# The native stand-in for kernel32.dll (stubs/win32.c), mapped by PCCheck.exe.config.
+lib="$PCC_STATE/lib/libpccwin32.so"
+if [ ! -e "$lib" ] || [ "$here/win32.c" -nt "$lib" ]; then
+  mkdir -p "$PCC_STATE/lib"; cc -shared -fPIC -O2 -Wall -o "$lib" "$here/win32.c"
+fi
+export LD_LIBRARY_PATH="$PCC_STATE/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export SystemRoot="$PCC_STATE/Windows" windir="$PCC_STATE/Windows" ProgramFiles="$PCC_STATE/Program Files"
 export PCCHECK_INTERNET_HOST=$INET MONO_IOMAP=all
 
