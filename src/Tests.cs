@@ -60,18 +60,18 @@ namespace PcCheck
             }
             bool stopped = ct.IsCancellationRequested;
             long bytes = chunks.Count * MemTest.Chunk;
-            string tested = Checks.Size(bytes) + " 검사";
+            string tested = Checks.Size(bytes) + (stopped ? " 중 일부 검사 (중지됨)" : " 검사");
             var rows = new List<Row>();
             if (errors > 0)
-                rows.Add(new Row(G, "메모리 테스트", "오류 " + errors + "곳 — " + tested + (stopped ? " (중지됨)" : "") + " · 메모리 불량 의심, Windows 메모리 진단으로 확인 권장", St.Bad)
+                rows.Add(new Row(G, "메모리 테스트", "오류 " + errors + "곳 — " + tested + " · 메모리 불량 의심, Windows 메모리 진단으로 확인 권장", St.Bad)
                 {
                     Details = "틀린 곳 (최대 20곳)" + Environment.NewLine + string.Join(Environment.NewLine, where)
                 });
             else if (bytes == 0 && !stopped)
-                rows.Add(new Row(G, "메모리 테스트", "검사할 여유 메모리가 없음 (여유 " + Checks.Size(avail) + ", " + Checks.Size(keep) + "은 남겨 둠)", St.Warn));
+                rows.Add(new Row(G, "메모리 테스트", "검사할 여유 메모리가 없음 (여유 " + Checks.Size(avail) + ", " + Checks.Size(keep) + " 남김)", St.Warn));
             else
-                rows.Add(new Row(G, "메모리 테스트", "오류 없음 — " + tested + (stopped ? " (중지됨 — 일부만 검사)" : ""), stopped ? St.Info : St.Ok));
-            rows.Add(new Row(G, "  검사 용량", Checks.Size(bytes) + " (여유 " + Checks.Size(avail) + " 중 " + Checks.Size(keep) + "은 남겨 둠 · 전체 " + Checks.Size(total) + ")", St.Info));
+                rows.Add(new Row(G, "메모리 테스트", "오류 없음 — " + tested, stopped ? St.Info : St.Ok));
+            rows.Add(new Row(G, "  검사 용량", Checks.Size(bytes) + " (여유 " + Checks.Size(avail) + " 중 " + Checks.Size(keep) + " 남김 · 전체 " + Checks.Size(total) + ")", St.Info));
             rows.Add(new Row(G, "  패스", passes + "/" + np + " (패턴 " + string.Join("·", MemTest.Patterns) + ")", St.Info));
             rows.Add(new Row(G, "  소요 시간", sw.Elapsed.TotalSeconds.ToString("0") + "초", St.Info));
             return rows;
@@ -119,7 +119,9 @@ namespace PcCheck
                     for (int i = 0; i < SurfaceN && !ct.IsCancellationRequested && sw.Elapsed.TotalSeconds < PhaseSec; i++, surfaceDone++)
                     {
                         if (progress != null) progress(5 + i * 45 / SurfaceN, "표면 읽기 검사 중... " + i + "/" + SurfaceN + " · 실패 " + s.ReadFails);
-                        long at = (size - blk) / (SurfaceN - 1) * i / sector * sector;
+                        // 619 and 1000 share no factor, so i * 619 % 1000 visits every block once and a
+                        // scan cut short by the time limit is still spread over the whole disk.
+                        long at = (size - blk) / (SurfaceN - 1) * (i * 619L % SurfaceN) / sector * sector;
                         double ms;
                         if (!raw.Read(at, blk, out ms))
                         {

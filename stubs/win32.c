@@ -2,6 +2,8 @@
  * Mono has no kernel32: stubs/run.sh builds this file into libpccwin32.so and the exe's Mono
  * config (stubs/app.config) maps kernel32.dll to it. Handles are POSIX file descriptors; failures
  * leave the Win32 error code in errno, which Mono hands to Marshal.GetLastWin32Error.
+ * Mono closes only descriptors it opened itself, so a SafeFileHandle from here leaves its
+ * descriptor open when disposed; CloseHandle closes it.
  * A raw disk \\.\PhysicalDriveN is the disk image $PCC_MACHINE/disks/PhysicalDriveN.img. */
 #define _GNU_SOURCE
 #include <errno.h>

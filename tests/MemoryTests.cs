@@ -33,7 +33,7 @@ namespace PcCheck
             using (var cts = new CancellationTokenSource())
             {
                 List<Row> rows = Tests.Memory((pct, msg) => cts.Cancel(), cts.Token);
-                Assert.Equal("오류 없음 — 0 MB 검사 (중지됨 — 일부만 검사)", rows[0].Value);
+                Assert.Equal("오류 없음 — 0 MB 중 일부 검사 (중지됨)", rows[0].Value);
                 Assert.Equal(St.Info, rows[0].Status);
                 Assert.StartsWith("0/4 ", rows.Find(r => r.Item == "  패스").Value);
             }
