@@ -1248,7 +1248,7 @@ namespace PcCheck {
                         drvNote = CpuTempSensor.EnsureDriverForTool(() => ui(() => testToolNote.Text = "「" + t.Name + "」 온도 드라이버(PawnIO) 설치 중…"));
                 } catch (OperationCanceledException) { canceled = true; }
                 catch (TestTools.AllSourcesFailedException ex) { allFailed = true; err = ex.Message; }
-                catch (WebException ex) { HttpWebResponse hr = ex.Response as HttpWebResponse; err = hr != null && hr.StatusCode == HttpStatusCode.NotFound ? "서버에 파일이 없습니다(https://remote.helpdesk.example/dl/tools/)." : "받지 못했습니다: " + ex.Message; }
+                catch (WebException ex) { HttpWebResponse hr = ex.Response as HttpWebResponse; err = hr != null && hr.StatusCode == HttpStatusCode.NotFound ? "서버에 파일이 없습니다(" + TestTools.BaseUrl + ")." : "받지 못했습니다: " + ex.Message; }
                 catch (Exception ex) { err = ex.Message; }
                 // Every outcome lands here on the UI thread and clears testToolBusy first, so the
                 // next press is accepted.
@@ -1298,7 +1298,7 @@ namespace PcCheck {
         private void OpenWinTool(string title, string exe, string arg) {
             // Tools are looked up in the system directory only. Both the program and its snap-in
             // or applet must exist there.
-            string sys = Environment.SystemDirectory;
+            string sys = Secure.SystemDir;
             string path = Path.Combine(sys, exe);
             // Only .msc and .cpl arguments become full paths. Any other argument, including "", is
             // passed unchanged.
