@@ -12,7 +12,6 @@ namespace PcCheck
     {
         // Until the event-log stand-in (issue 3) is in, Checks' shared lambda class cannot load, and
         // with it Memory, Storage and DiskTargets.
-        const string NeedsEventLog = "needs the event-log stand-in (issue 3)";
 
         // Writes wmi.json ({namespace: {class: [instances]}}, ' for ") to a new folder and names it.
         static void Machine(string namespaces)
@@ -60,7 +59,7 @@ namespace PcCheck
             Assert.StartsWith("PCIe Gen4 (16 GT/s) x8 · 그래픽카드 최대 Gen4 (16 GT/s) x16 · 슬롯 최대 Gen4 (16 GT/s) x16 · 연결 폭이 x16가 아닌 x8로 좁음", bus.Value);
         }
 
-        [Fact(Skip = NeedsEventLog)]
+        [Fact]
         public void UnhealthyDiskIsBadInTheScanWithItsLetters()
         {
             Machine(Storage +
@@ -74,7 +73,7 @@ namespace PcCheck
             Assert.Contains(rows, r => r.Item == "  판정 근거" && r.Value == "SMART 건강 불량");
         }
 
-        [Fact(Skip = NeedsEventLog)]
+        [Fact]
         public void WithoutTheStorageNamespaceDiskDrivesAreListed()
         {
             Machine("'root\\\\cimv2': {'Win32_DiskDrive': [{'Model': 'Old Disk', 'Size': 500107862016, 'Status': 'Pred Fail'}]}");
@@ -83,7 +82,7 @@ namespace PcCheck
             Assert.Equal(St.Warn, disk.Status);
         }
 
-        [Fact(Skip = NeedsEventLog)]
+        [Fact]
         public void ModulesAtDifferentSpeedsAreWarned()
         {
             Machine("'root\\\\cimv2': {" +
@@ -96,7 +95,7 @@ namespace PcCheck
             Assert.Contains(rows, r => r.Item == "속도 차이" && r.Status == St.Warn);
         }
 
-        [Fact(Skip = NeedsEventLog)]
+        [Fact]
         public void DiskTargetsMapLettersSizesAndKinds()
         {
             Machine(Storage +
