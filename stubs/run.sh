@@ -32,6 +32,32 @@ printf 'nameserver %s\n' $INET > /etc/netns/pcc-pc/resolv.conf
   for h in remote.helpdesk.example updates.example downloads.example www.google.com www.msftconnecttest.com; do echo "$INET $h"; done
 } > /etc/netns/pcc-pc/hosts
 
+# The stand-in servers (stubs/pcserver.py) at the "internet" host: a certificate for their host
+# names, made once and trusted by Mono; one server process for all states, started when none answers,
+# keeping its files under the $PCC_STATE/server of the run that started it (PCC_SERVER_DATA).
+srv=/var/lib/pcc-stand-in
+if [ ! -s $srv/cert.pem ]; then
+  mkdir -p $srv
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PCCheck stand-in servers" \
+    -addext "subjectAltName=DNS:remote.helpdesk.example,DNS:updates.example,DNS:downloads.example" \
+    -addext "basicConstraints=critical,CA:TRUE" -keyout $srv/key.pem -out $srv/cert.pem 2>/dev/null
+fi
+[ -e "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -noout -hash -in $srv/cert.pem).0" ] \
+  || cert-sync --quiet --user $srv/cert.pem >/dev/null
+export PCC_SERVER_KEY=pcc-test-key
+up() { ip netns exec pcc-gw bash -c "echo > /dev/tcp/$INET/80" 2>/dev/null; }
+if ! up; then
+  mkdir -p "$PCC_STATE/server"; echo "$PCC_STATE/server" > $srv/data
+  setsid ip netns exec pcc-gw python3 "$here/pcserver.py" "$PCC_STATE/server" $srv/cert.pem $srv/key.pem \
+    $PCC_SERVER_KEY $INET >>"$PCC_STATE/server.log" 2>&1 < /dev/null &
+  echo $! > $srv/pid
+  for _ in $(seq 50); do up && break; sleep 0.1; done
+fi
+export PCC_SERVER_DATA=$(cat $srv/data)
+ini=$(dirname "$exe")/pccheck-server.ini
+[ ! -d "$(dirname "$exe")" ] || [ -e "$ini" ] \
+  || printf 'url=https://remote.helpdesk.example/api/report\napikey=%s\n' $PCC_SERVER_KEY > "$ini"
+
 mkdir -p "$PCC_STATE/Program Files"
 [ -d "$PCC_STATE/Windows" ] || cp -r "$here/windows" "$PCC_STATE/Windows"
 [ -d "$PCC_STATE/machine" ] || cp -r "$here/machine" "$PCC_STATE/machine"
