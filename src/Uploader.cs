@@ -89,7 +89,10 @@ namespace PcCheck
             var list = rows.Select(r => new Dictionary<string, object> {
                 { "group", r.Group }, { "item", r.Item }, { "value", r.Value },
                 { "status", r.Status.ToString().ToLowerInvariant() }, { "details", r.Details } }).ToArray();
-            return Post(url, new Dictionary<string, object> { { "rows", list } });
+            var body = new Dictionary<string, object> { { "rows", list } };
+            // 원격 지원을 설정했으면 대시보드가 접속할 ID·무인 접속 비밀번호도 함께 간다.
+            if (Remote.Id != null) body["remote"] = new Dictionary<string, object> { { "id", Remote.Id }, { "password", Remote.Password } };
+            return Post(url, body);
         }
 
         // 이름 정리: 공백은 한 칸으로, 제어 문자는 빼고, 앞뒤 공백 없이 100자까지. 두 번 해도 같다.

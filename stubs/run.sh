@@ -54,6 +54,8 @@ if ! up; then
   for _ in $(seq 50); do up && break; sleep 0.1; done
 fi
 export PCC_SERVER_DATA=$(cat $srv/data)
+# The download host serves the RustDesk installer that Remote.Setup fetches.
+mkdir -p "$PCC_SERVER_DATA/dl/tools"; cp -u "$here/rustdesk/rustdesk-setup.exe" "$PCC_SERVER_DATA/dl/tools/"
 ini=$(dirname "$exe")/pccheck-server.ini
 [ ! -d "$(dirname "$exe")" ] || [ -e "$ini" ] \
   || printf 'url=https://remote.helpdesk.example/api/report\napikey=%s\n' $PCC_SERVER_KEY > "$ini"
