@@ -82,8 +82,8 @@ namespace PcCheck
         static string NvidiaSmiPath()
         {
             string[] p = {
-                Path.Combine(Environment.SystemDirectory, "nvidia-smi.exe"),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"NVIDIA Corporation\NVSMI\nvidia-smi.exe")
+                Secure.Tool("nvidia-smi.exe"),
+                Path.Combine(Secure.ProgramFiles, @"NVIDIA Corporation\NVSMI\nvidia-smi.exe")
             };
             // The system directory is checked before Program Files. The result is null if neither
             // file exists.

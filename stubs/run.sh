@@ -38,6 +38,12 @@ mkdir -p "$PCC_STATE/Program Files"
 export PCC_MACHINE=${PCC_MACHINE:-$PCC_STATE/machine}
 export SystemRoot="$PCC_STATE/Windows" windir="$PCC_STATE/Windows" ProgramFiles="$PCC_STATE/Program Files"
 export PCCHECK_INTERNET_HOST=$INET MONO_IOMAP=all
+# The renderer stand-in (stubs/native/gl.c, mapped by PCCheck.exe.config), rebuilt when it changes.
+gl_so="$PCC_STATE/lib/libpccgl.so"
+if [ ! "$gl_so" -nt "$here/native/gl.c" ]; then
+  mkdir -p "$PCC_STATE/lib"; gcc -shared -fPIC -O2 -o "$gl_so" "$here/native/gl.c" -lGL -lX11
+fi
+export LD_LIBRARY_PATH="$PCC_STATE/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77

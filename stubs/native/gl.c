@@ -1,0 +1,95 @@
+/* Stand-in (off Windows only, not part of the product): the Win32 half of OpenGL on a window that
+ * GlStress uses, on GLX, so it draws with Mesa under Xvfb. user32 GetDC/ReleaseDC, gdi32
+ * ChoosePixelFormat/SetPixelFormat/SwapBuffers and opengl32 wgl* are mapped here by
+ * PCCheck.exe.config, and the gl* calls are found through this library in the libGL it links. Under Mono's X11 Windows Forms a
+ * control's handle is its X window, so the "DC" is that window and the pixel format is the
+ * window's own visual (an X window cannot change it). SwapBuffers also marks the card busy for the
+ * nvidia-smi stand-in (file gpu-busy in $PCC_MACHINE). Built by stubs/run.sh. */
+#include <GL/glx.h>
+#include <X11/Xlib.h>
+#include <X11/Xutil.h>
+#include <fcntl.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <time.h>
+#include <unistd.h>
+
+static Display *dpy;
+
+static XVisualInfo *window_visual(Window w)
+{
+    XWindowAttributes a;
+    XVisualInfo want;
+    int n;
+    if (!XGetWindowAttributes(dpy, w, &a)) return NULL;
+    want.visualid = XVisualIDFromVisual(a.visual);
+    return XGetVisualInfo(dpy, VisualIDMask, &want, &n);
+}
+
+void *GetDC(void *hwnd)
+{
+    if (!dpy) { XInitThreads(); dpy = XOpenDisplay(NULL); }
+    return dpy && hwnd ? hwnd : NULL;
+}
+
+int ReleaseDC(void *hwnd, void *hdc) { return 1; }
+
+/* The format number is the window's visual id when that visual can do double-buffered GL. */
+int ChoosePixelFormat(void *hdc, const void *pfd)
+{
+    XVisualInfo *vi = window_visual((Window)hdc);
+    int gl = 0, db = 0, id;
+    if (!vi) return 0;
+    glXGetConfig(dpy, vi, GLX_USE_GL, &gl);
+    glXGetConfig(dpy, vi, GLX_DOUBLEBUFFER, &db);
+    id = gl && db ? (int)vi->visualid : 0;
+    XFree(vi);
+    return id;
+}
+
+int SetPixelFormat(void *hdc, int format, const void *pfd) { return format != 0; }
+
+void *wglCreateContext(void *hdc)
+{
+    XVisualInfo *vi = window_visual((Window)hdc);
+    GLXContext ctx;
+    if (!vi) return NULL;
+    ctx = glXCreateContext(dpy, vi, NULL, True);
+    XFree(vi);
+    return ctx;
+}
+
+int wglMakeCurrent(void *hdc, void *ctx)
+{
+    return dpy && glXMakeCurrent(dpy, ctx ? (Window)hdc : None, (GLXContext)ctx);
+}
+
+int wglDeleteContext(void *ctx)
+{
+    glXDestroyContext(dpy, (GLXContext)ctx);
+    return 1;
+}
+
+/* Only gl* names: the wgl extensions GlStress asks for (swap interval) are optional there. */
+void *wglGetProcAddress(const char *name)
+{
+    return strncmp(name, "gl", 2) == 0 ? (void *)glXGetProcAddressARB((const GLubyte *)name) : NULL;
+}
+
+int SwapBuffers(void *hdc)
+{
+    static time_t marked;
+    const char *m = getenv("PCC_MACHINE");
+    glXSwapBuffers(dpy, (Window)hdc);
+    if (m && time(NULL) != marked) {
+        char path[4096];
+        int fd;
+        marked = time(NULL);
+        snprintf(path, sizeof path, "%s/gpu-busy", m);
+        fd = open(path, O_WRONLY | O_CREAT, 0644);
+        if (fd >= 0) { futimens(fd, NULL); close(fd); }
+    }
+    return 1;
+}
