@@ -125,7 +125,7 @@ namespace PcCheck
             if (bad.Count > 0) verdict = string.Join(" · ", bad.Where(i => i.Key == worst).Select(i => i.Value)) + " (" + ranText + ")";
             else if (cmpWhy != null) { worst = cmpSt; verdict = "성능 낮음 — " + cmpWhy + " (" + ranText + ")"; }
             else if (stopped) { worst = St.Info; verdict = "중지됨 — " + ranText + "까지 이상 없음"; }
-            else verdict = "정상 — 렌더링·그래픽 메모리 오류, 드라이버 멈춤, 발열 징후 없음 (" + ranText + ")";
+            else verdict = "정상 — 렌더링" + (full ? "·그래픽 메모리" : "") + " 오류, 드라이버 멈춤, 발열 징후 없음 (" + ranText + ")";
             rows.Insert(0, new Row(g, "그래픽카드 테스트", verdict, worst));
             return rows;
         }
@@ -241,17 +241,18 @@ namespace PcCheck
         static string Dur(int s) { return s < 60 ? s + "초" : s / 60 + "분" + (s % 60 > 0 ? " " + s % 60 + "초" : ""); }
 
         // ---- PCIe 부하 확인: 짧은 부하를 거는 동안 nvidia-smi 의 실시간 속도·폭 중 가장 높은 값을 판정
+        const string PcieItem = "  부하 중 PCIe 연결";
+
         internal static List<Row> PcieLoad(int seconds, Action<int, string> progress, CancellationToken ct)
         {
-            const string item = "  부하 중 PCIe 연결";
             if (progress == null) progress = (p, m) => { };
             progress(0, "PCIe 부하 확인 준비 중...");
             string target = GpuTarget();
             // 최대 속도·폭과 메인보드 최대는 nvidia-smi 의 큰 조회에만 있다
             GpuSensors.Snapshot max = GpuSensors.Nvidia().FirstOrDefault(x => x.Name == target);
             if (max == null || max.PcieWidthMax <= 0)
-                return new List<Row> { new Row(Groups.Test, item, "측정 불가 — 실시간 PCIe 연결을 알려 주는 장치가 없음 (NVIDIA 그래픽카드만 가능)", St.Info) };
-            var gl = new GlStress(Scale());
+                return new List<Row> { new Row(Groups.Test, PcieItem, "측정 불가 — 실시간 PCIe 연결을 알려 주는 장치가 없음 (NVIDIA 그래픽카드만 가능)", St.Info) };
+            var gl = new GlStress(Scale()) { Overlay = "PCIe 부하 확인" };
             int gen = -1, width = -1;
             var seen = new StringBuilder();
             GlLoad(gl, seconds, "PCIe 부하 확인", progress, ct, sec =>
@@ -260,6 +261,7 @@ namespace PcCheck
                 if (s == null) return true;
                 gen = Math.Max(gen, s.PcieGen); width = Math.Max(width, s.PcieWidth);
                 seen.AppendLine(sec.ToString("0").PadLeft(4) + "초  Gen" + s.PcieGen + " x" + s.PcieWidth);
+                gl.Overlay = "PCIe 부하 확인  ·  지금 Gen" + s.PcieGen + " x" + s.PcieWidth + "  ·  남은 시간 " + Math.Max(0, seconds - (int)Math.Round(sec)) + "초";
                 return true;
             });
             return new List<Row> { PcieRow(max, gen, width, gl.Started ? null : gl.Error ?? "부하를 시작하기 전에 멈춤", seen.ToString()) };
@@ -268,9 +270,8 @@ namespace PcCheck
         // 부하 중 가장 높게 읽힌 속도·폭을 Checks.LinkJudge 로 판정한다 (Windows 기록 대신 실시간 값).
         internal static Row PcieRow(GpuSensors.Snapshot max, int gen, int width, string failed, string seen)
         {
-            const string item = "  부하 중 PCIe 연결";
-            if (failed != null) return new Row(Groups.Test, item, "측정 불가 — 부하를 걸지 못함: " + failed, St.Info);
-            if (width <= 0) return new Row(Groups.Test, item, "측정 불가 — 부하 중 연결 정보를 읽지 못함", St.Info);
+            if (failed != null) return new Row(Groups.Test, PcieItem, "측정 불가 — 부하를 걸지 못함: " + failed, St.Info);
+            if (width <= 0) return new Row(Groups.Test, PcieItem, "측정 불가 — 부하 중 연결 정보를 읽지 못함", St.Info);
             // 메인보드 최대는 그래픽카드 최대를 넘지 않는다 (Checks.Gpu 와 같음)
             int boardGen = max.PcieGenHostMax > 0 ? (max.PcieGenMax > 0 ? Math.Min(max.PcieGenHostMax, max.PcieGenMax) : max.PcieGenHostMax) : -1;
             string note;
@@ -281,7 +282,7 @@ namespace PcCheck
                 st = St.Warn;
                 note = "부하 중에도 속도 Gen" + gen + " — 최대 Gen" + (boardGen > 0 ? boardGen : max.PcieGenMax) + "보다 낮음: 메인보드 BIOS의 PCIe 속도 설정·슬롯·라이저 케이블 확인";
             }
-            return new Row(Groups.Test, item, "PCIe Gen" + gen + " x" + width + " · 그래픽카드 최대 Gen" + max.PcieGenMax + " x" + max.PcieWidthMax
+            return new Row(Groups.Test, PcieItem, "PCIe Gen" + gen + " x" + width + " · 그래픽카드 최대 Gen" + max.PcieGenMax + " x" + max.PcieWidthMax
                 + (boardGen > 0 ? " · 메인보드 최대 Gen" + boardGen : "") + " · " + note, st)
             {
                 Details = "부하 중 1초마다 읽은 PCIe 연결 (" + max.Source + ")" + Environment.NewLine + Environment.NewLine + seen

@@ -1,13 +1,16 @@
 /* Stand-in (off Windows only, not part of the product): the Win32 half of OpenGL on a window that
- * GlStress uses, on GLX, so it draws with Mesa under Xvfb. user32 GetDC/ReleaseDC, gdi32
- * ChoosePixelFormat/SetPixelFormat/SwapBuffers and opengl32 wgl* are mapped here by
- * PCCheck.exe.config, and the gl* calls are found through this library in the libGL it links. Under Mono's X11 Windows Forms a
+ * GlStress uses, on GLX, so it draws with Mesa under Xvfb. PCCheck.exe.config maps user32 (GetDC,
+ * ReleaseDC), gdi32 (ChoosePixelFormat, SetPixelFormat, SwapBuffers) and opengl32 (wgl*) here; the
+ * gl* calls are found through this library in the libGL it links. Under Mono's X11 Windows Forms a
  * control's handle is its X window, so the "DC" is that window and the pixel format is the
- * window's own visual (an X window cannot change it). SwapBuffers also marks the card busy for the
- * nvidia-smi stand-in (file gpu-busy in $PCC_MACHINE). Built by stubs/run.sh. */
+ * window's own visual (an X window cannot change it). For the nvidia-smi stand-in, SwapBuffers marks
+ * the card busy (file gpu-busy in $PCC_MACHINE) and the textures made here count as the card's
+ * memory in use (file gpu-memory: "MB pid"). Built by stubs/run.sh. */
+#define _GNU_SOURCE
 #include <GL/glx.h>
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
+#include <dlfcn.h>
 #include <fcntl.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -66,9 +69,60 @@ int wglMakeCurrent(void *hdc, void *ctx)
     return dpy && glXMakeCurrent(dpy, ctx ? (Window)hdc : None, (GLXContext)ctx);
 }
 
+/* Texture memory: glBindTexture/glTexImage2D/glDeleteTextures are counted here and passed on. */
+static GLuint bound;
+static long long tex_bytes[65536], total;
+
+static void note_memory(void)
+{
+    const char *m = getenv("PCC_MACHINE");
+    char path[4096];
+    FILE *f;
+    if (!m) return;
+    snprintf(path, sizeof path, "%s/gpu-memory", m);
+    if ((f = fopen(path, "w"))) { fprintf(f, "%lld %d\n", total >> 20, (int)getpid()); fclose(f); }
+}
+
+void glBindTexture(GLenum target, GLuint tex)
+{
+    static PFNGLBINDTEXTUREEXTPROC real;
+    if (!real) real = (PFNGLBINDTEXTUREEXTPROC)dlsym(RTLD_NEXT, "glBindTexture");
+    if (target == GL_TEXTURE_2D) bound = tex;
+    real(target, tex);
+}
+
+void glTexImage2D(GLenum target, GLint level, GLint ifmt, GLsizei w, GLsizei h, GLint border,
+                  GLenum format, GLenum type, const void *data)
+{
+    static void (*real)(GLenum, GLint, GLint, GLsizei, GLsizei, GLint, GLenum, GLenum, const void *);
+    if (!real) real = (void (*)(GLenum, GLint, GLint, GLsizei, GLsizei, GLint, GLenum, GLenum, const void *))
+        dlsym(RTLD_NEXT, "glTexImage2D");
+    real(target, level, ifmt, w, h, border, format, type, data);
+    /* RGBA8, as GlStress makes them; a texture the driver could not make is deleted by GlStress */
+    if (target == GL_TEXTURE_2D && level == 0 && bound < 65536) {
+        total += 4LL * w * h - tex_bytes[bound];
+        tex_bytes[bound] = 4LL * w * h;
+        note_memory();
+    }
+}
+
+void glDeleteTextures(GLsizei n, const GLuint *tex)
+{
+    static PFNGLDELETETEXTURESEXTPROC real;
+    if (!real) real = (PFNGLDELETETEXTURESEXTPROC)dlsym(RTLD_NEXT, "glDeleteTextures");
+    real(n, tex);
+    for (GLsizei i = 0; i < n; i++)
+        if (tex[i] < 65536) { total -= tex_bytes[tex[i]]; tex_bytes[tex[i]] = 0; }
+    note_memory();
+}
+
+/* The context's textures go with it. */
 int wglDeleteContext(void *ctx)
 {
     glXDestroyContext(dpy, (GLXContext)ctx);
+    memset(tex_bytes, 0, sizeof tex_bytes);
+    total = 0;
+    note_memory();
     return 1;
 }
 
