@@ -21,10 +21,8 @@ namespace PcCheck
             if (progress == null) progress = (p, m) => { };
             progress(0, "그래픽카드 테스트 준비 중...");
             string target = GpuTarget();
-            var rows = new List<Row>();
             List<KeyValuePair<string, double>> top;
             Row busy = GpuJudge.Background(Groups.Test, GpuInfo.Busy(out top), top);
-            if (busy != null) rows.Add(busy);
             GpuSensors.Snapshot snap0 = target == null ? null : GpuSensors.Read(target);
             var gl = new GlStress(Scale());
             if (seconds >= 300)
@@ -39,7 +37,9 @@ namespace PcCheck
                 gl.ComputeMs = seconds * 600L;
                 gl.MemoryMs = seconds * 200L;
             }
-            rows.AddRange(GpuRun(gl, seconds, target, snap0, progress, ct));
+            List<Row> rows = GpuRun(gl, seconds, target, snap0, progress, ct);
+            // 시작 전 사용 안내는 종합 판정 바로 아래
+            if (busy != null) rows.Insert(1, busy);
             return rows;
         }
 
@@ -84,7 +84,11 @@ namespace PcCheck
             var issues = new List<KeyValuePair<St, string>>();
             St st; string why;
             Row target0 = GpuJudge.Target(g, target, gl.Renderer);
-            if (target0 != null) { rows.Add(target0); issues.Add(new KeyValuePair<St, string>(St.Warn, "점검 대상이 아닌 그래픽에서 실행됨")); }
+            if (target0 != null)
+            {
+                rows.Add(target0);
+                issues.Add(new KeyValuePair<St, string>(St.Warn, target0.Value.Substring(0, target0.Value.IndexOf(" — "))));
+            }
             if (full)
             {
                 rows.Add(GpuJudge.Vram(g, gl.VramTextures, gl.VramPasses, gl.VramErrors, gl.VramErrTex, gl.VramUsedBefore, gl.VramUsedAfter,
@@ -124,7 +128,7 @@ namespace PcCheck
             string verdict;
             if (bad.Count > 0) verdict = string.Join(" · ", bad.Where(i => i.Key == worst).Select(i => i.Value)) + " (" + ranText + ")";
             else if (cmpWhy != null) { worst = cmpSt; verdict = "성능 낮음 — " + cmpWhy + " (" + ranText + ")"; }
-            else if (stopped) { worst = St.Info; verdict = "중지됨 — " + ranText + "까지 이상 없음"; }
+            else if (stopped) { worst = St.Info; verdict = "중지됨 (" + ranText + ") — 그때까지 이상 없음"; }
             else verdict = "정상 — 렌더링" + (full ? "·그래픽 메모리" : "") + " 오류, 드라이버 멈춤, 발열 징후 없음 (" + ranText + ")";
             rows.Insert(0, new Row(g, "그래픽카드 테스트", verdict, worst));
             return rows;
