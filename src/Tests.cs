@@ -65,9 +65,9 @@ namespace PcCheck
                     x.ClockMHz = s.ClockGr > 0 ? s.ClockGr : double.NaN; x.TempC = s.TempC; x.PowerW = s.PowerW;
                     x.Util = s.Util; x.FanPct = s.FanPct; x.FanRpm = s.FanRpm; x.Throttle = s.Throttle;
                 }
-                // 화면 멈춤: 초당 2장 넘게 그리던 창이 보이는데 한 장도 못 그린 1초. 켜기/끄기 구간은 쉬는 초가
-                // 있어 빼고, 평균 2장이 안 되는 느린 렌더러(소프트웨어)는 원래 빈 초가 있어 세지 않는다.
-                if (f == frames && !gl.Minimized && x.Phase != 2 && f >= 2 * sec) stalls++;
+                // 화면 멈춤: 평균 초당 5장 넘게 그리던(목표 25장) 창이 보이는데 한 장도 못 그린 1초. 켜기/끄기
+                // 구간은 쉬는 초가 있어 빼고, 그보다 느린 렌더러(소프트웨어)는 원래 빈 초가 있어 세지 않는다.
+                if (f == frames && !gl.Minimized && x.Phase != 2 && f >= 5 * sec) stalls++;
                 hot = x.TempC >= tlimit ? hot + 1 : 0;
                 all.Add(x); frames = f; last = sec;
                 gl.Overlay = (double.IsNaN(x.TempC) ? "" : "온도 " + x.TempC.ToString("0") + "°C  ·  ") + "남은 시간 " + Math.Max(0, seconds - (int)Math.Round(sec)) + "초";

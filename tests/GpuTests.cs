@@ -32,7 +32,7 @@ namespace PcCheck
         [Fact]
         public void GpuTestRendersAndReadsTheCardUnderLoad()
         {
-            var rows = OnMachine(Card, () => Tests.Gpu(2, null, CancellationToken.None));
+            var rows = OnMachine(Card, () => Tests.Gpu(3, null, CancellationToken.None));
             Assert.Equal("그래픽카드 테스트", rows[0].Item);
             Assert.All(rows, r => Assert.Equal(Groups.Test, r.Group));
             Assert.Contains(rows, r => r.Item == "  렌더링 정확도" && r.Status == St.Ok);
