@@ -70,7 +70,7 @@ mkdir -p "$PCC_MACHINE/disks"
 while read -r n size; do
   [ -e "$PCC_MACHINE/disks/PhysicalDrive$n.img" ] || truncate -s "$size" "$PCC_MACHINE/disks/PhysicalDrive$n.img"
 done < <(grep -E '^[0-9]+ [0-9]+' "$PCC_MACHINE/disks.txt" 2>/dev/null || true)
-# The native stand-in for kernel32.dll (stubs/win32.c), mapped by PCCheck.exe.config.
+# The native stand-in for kernel32.dll (stubs/win32.c), mapped by stubs/app.config.
 lib="$PCC_STATE/lib/libpccwin32.so"
 if [ ! -e "$lib" ] || [ "$here/win32.c" -nt "$lib" ]; then
   mkdir -p "$PCC_STATE/lib"; cc -shared -fPIC -O2 -Wall -o "$lib" "$here/win32.c"
@@ -78,6 +78,12 @@ fi
 export LD_LIBRARY_PATH="$PCC_STATE/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export SystemRoot="$PCC_STATE/Windows" windir="$PCC_STATE/Windows" ProgramFiles="$PCC_STATE/Program Files"
 export PCCHECK_INTERNET_HOST=$INET MONO_IOMAP=all
+# The renderer stand-in (stubs/native/gl.c, mapped by stubs/app.config), rebuilt when it changes.
+gl_so="$PCC_STATE/lib/libpccgl.so"
+if [ ! "$gl_so" -nt "$here/native/gl.c" ]; then
+  mkdir -p "$PCC_STATE/lib"; gcc -shared -fPIC -O2 -o "$gl_so" "$here/native/gl.c" -lGL -lX11
+fi
+export LD_LIBRARY_PATH="$PCC_STATE/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
