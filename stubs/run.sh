@@ -46,7 +46,10 @@ fi
   || cert-sync --quiet --user $srv/cert.pem >/dev/null
 export PCC_SERVER_KEY=pcc-test-key
 up() { ip netns exec pcc-gw bash -c "echo > /dev/tcp/$INET/80" 2>/dev/null; }
-if ! up; then
+if ! up || [ ! -d "$(cat $srv/data 2>/dev/null)/commands" ]; then
+  # (a server whose data folder is gone is replaced)
+  [ ! -s $srv/pid ] || kill "$(cat $srv/pid)" 2>/dev/null || true
+  for _ in $(seq 50); do up || break; sleep 0.1; done
   mkdir -p "$PCC_STATE/server"; echo "$PCC_STATE/server" > $srv/data
   setsid ip netns exec pcc-gw python3 "$here/pcserver.py" "$PCC_STATE/server" $srv/cert.pem $srv/key.pem \
     $PCC_SERVER_KEY $INET >>"$PCC_STATE/server.log" 2>&1 < /dev/null &
