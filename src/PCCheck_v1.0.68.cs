@@ -262,7 +262,7 @@ namespace PcCheck
                     rows.AddRange(Tests.Memory(null, System.Threading.CancellationToken.None));
                     // 검증 대상은 시스템 볼륨이 있는 디스크다. 볼륨 뒤의 디스크를
                     // 찾지 못하면 디스크 테스트를 하지 않는다.
-                    string sysLetter = Path.GetPathRoot(Environment.SystemDirectory).TrimEnd('\\');
+                    string sysLetter = Path.GetPathRoot(Secure.SystemDir).TrimEnd('\\');
                     // For example, C:\Windows\system32 gives the root C:\ and then "C:", so
                     // Letters must hold entries in that form.
                     var target = Checks.DiskTargets().FirstOrDefault(x => x.Letters.Any(z => string.Equals(z, sysLetter, StringComparison.OrdinalIgnoreCase)));
