@@ -445,7 +445,7 @@ namespace PcCheck
             if (double.IsNaN(maxTemp)) r.Rows.Add(new Row(g, "  온도 (부하 중)", "측정 불가 — " + r.TempWhy, St.Info));
             else if (!isLhm)
             {
-                string txt = "시작 " + startTemp.ToString("0") + "°C → 최고 " + maxTemp.ToString("0") + "°C (" + tempSource + ")";
+                string txt = "시작 " + (double.IsNaN(startTemp) ? "?" : startTemp.ToString("0")) + "°C → 최고 " + maxTemp.ToString("0") + "°C (" + tempSource + ")";
                 // A rise of less than 1°C under load suggests the sensor is not the CPU. If
                 // startTemp is NaN, the difference is NaN, the comparison is false, and the note
                 // is skipped.
