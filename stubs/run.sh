@@ -36,6 +36,8 @@ mkdir -p "$PCC_STATE/Program Files"
 [ -d "$PCC_STATE/Windows" ] || cp -r "$here/windows" "$PCC_STATE/Windows"
 [ -d "$PCC_STATE/machine" ] || cp -r "$here/machine" "$PCC_STATE/machine"
 export PCC_MACHINE=${PCC_MACHINE:-$PCC_STATE/machine}
+# The machine's registry (HKLM): Mono keeps it as files, here in the machine folder.
+export MONO_REGISTRY_PATH="$PCC_MACHINE/registry"
 export SystemRoot="$PCC_STATE/Windows" windir="$PCC_STATE/Windows" ProgramFiles="$PCC_STATE/Program Files"
 export PCCHECK_INTERNET_HOST=$INET MONO_IOMAP=all
 
