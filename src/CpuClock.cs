@@ -28,8 +28,9 @@ internal class CpuClock : IDisposable {
     public double Read() {
         if (!Ok) return double.NaN;
         // The counter is a percentage of BaseMHz. For example, 85 with a 3600 MHz base gives 3060
-        // MHz, and 130 gives 4680 MHz, above base.
-        try { return perf.NextValue() / 100 * BaseMHz; }
+        // MHz, and 130 gives 4680 MHz, above base. A counter that reads 0 (as where it is not
+        // kept) is no reading.
+        try { float p = perf.NextValue(); return p > 0 ? p / 100 * BaseMHz : double.NaN; }
         catch { return double.NaN; }
     }
 
