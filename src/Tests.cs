@@ -254,11 +254,11 @@ namespace PcCheck
         static string CpuReference(CpuWorkloads[] work, CpuLoad L, out bool refBad)
         {
             int m = Math.Min(3, work.Length);
-            var got = new ulong[m, 5];
+            var got = new ulong?[m, 5];   // null: 그 연산이 예외로 끝남 (투표 없음)
             var ts = Enumerable.Range(0, m).Select(j => new Thread(() =>
             {
                 PinTo(j);
-                for (int k = 0; k < 5; k++) got[j, k] = work[j].Run(k);
+                for (int k = 0; k < 5; k++) try { got[j, k] = work[j].Run(k); } catch { }
             })).ToList();
             ts.ForEach(t => t.Start());
             ts.ForEach(t => t.Join());
@@ -266,10 +266,11 @@ namespace PcCheck
             var differ = new List<string>();
             for (int k = 0; k < 5; k++)
             {
-                var votes = Enumerable.Range(0, m).GroupBy(j => got[j, k]).OrderByDescending(v => v.Count()).ToList();
-                if (votes.Count > 1) differ.Add(CpuWorkloads.Names[k]);
-                // A majority needs more than half the votes. Without one, that kind is not checked.
-                L.RefOk[k] = votes[0].Count() * 2 > m;
+                var votes = Enumerable.Range(0, m).Where(j => got[j, k].HasValue).GroupBy(j => got[j, k].Value).OrderByDescending(v => v.Count()).ToList();
+                if (votes.Count != 1 || votes[0].Count() < m) differ.Add(CpuWorkloads.Names[k]);
+                // A majority needs more than half of all the CPUs asked. Without one, that kind is
+                // not checked.
+                L.RefOk[k] = votes.Count > 0 && votes[0].Count() * 2 > m;
                 if (L.RefOk[k]) L.Ref[k] = votes[0].Key; else refBad = true;
             }
             return differ.Count == 0 ? null : "기준값 계산에서 코어마다 결과가 다름: " + string.Join("·", differ);
