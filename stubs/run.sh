@@ -78,7 +78,8 @@ lib="$PCC_STATE/lib/libpccwin32.so"
 if [ ! -e "$lib" ] || [ "$here/win32.c" -nt "$lib" ]; then
   mkdir -p "$PCC_STATE/lib"; cc -shared -fPIC -O2 -Wall -o "$lib" "$here/win32.c"
 fi
-export LD_LIBRARY_PATH="$PCC_STATE/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+# The machine's registry (HKLM): Mono keeps it as files, here in the machine folder.
+export MONO_REGISTRY_PATH="$PCC_MACHINE/registry"
 export SystemRoot="$PCC_STATE/Windows" windir="$PCC_STATE/Windows" ProgramFiles="$PCC_STATE/Program Files"
 export PCCHECK_INTERNET_HOST=$INET MONO_IOMAP=all
 # The renderer stand-in (stubs/native/gl.c, mapped by stubs/app.config), rebuilt when it changes.
