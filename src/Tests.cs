@@ -183,7 +183,7 @@ namespace PcCheck
             string cmpReason = null;
             if (Uploader.Configured && !stopped && !overheat && score > 0)
             {
-                string json = null;   // 서버의 같은 모델 통계 — Uploader의 비교 호출이 들어올 자리
+                string json = Uploader.Compare("cpu", cpuName, seconds, score);   // 서버의 같은 모델 통계
                 Row cmp = CpuJudge.Compare(g, score, seconds, json, out cmpReason);
                 if (cmp != null) rows.Add(cmp);
             }
@@ -450,7 +450,7 @@ namespace PcCheck
             if (Uploader.Configured && target != null && !stopped && gl.ComputeSeconds > 0)
             {
                 long score = (long)(gl.Work * gl.ComputeFrames / gl.ComputeSeconds);
-                string json = CompareJson("gpu", target, seconds, score);
+                string json = Uploader.Compare("gpu", target, seconds, score);
                 Row cmp = json == null ? null : GpuJudge.Compare(g, score, seconds, target, json, out cmpWhy);
                 if (cmp != null) { rows.Add(cmp); cmpSt = cmp.Status; }
             }
@@ -528,18 +528,6 @@ namespace PcCheck
                 }
             }
             return tdr;
-        }
-
-        // 서버의 같은 모델 점수 분포 {ok,count,median,p25,p75} — 못 받으면 null
-        static string CompareJson(string kind, string model, int seconds, long score)
-        {
-            try
-            {
-                string url = Uploader.ApiUrl("/api/compare?kind=" + kind + "&model=" + Uri.EscapeDataString(model) + "&secs=" + seconds + "&score=" + score);
-                using (var wc = new WebClient { Encoding = Encoding.UTF8 })
-                    return url == null ? null : wc.DownloadString(url);
-            }
-            catch { return null; }
         }
 
         // GlStress 를 자기 스레드에서 돌리고(창 메시지도 그 스레드가 처리), 부하가 시작되면 seconds 동안
