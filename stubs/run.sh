@@ -41,6 +41,7 @@ if [ ! -s $srv/cert.pem ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PCCheck stand-in servers" \
     -addext "subjectAltName=DNS:remote.helpdesk.example,DNS:updates.example,DNS:downloads.example" \
     -addext "basicConstraints=critical,CA:TRUE" -keyout $srv/key.pem -out $srv/cert.pem 2>/dev/null
+  rm -f "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -noout -hash -in $srv/cert.pem).0"   # an older one
 fi
 [ -e "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -noout -hash -in $srv/cert.pem).0" ] \
   || cert-sync --quiet --user $srv/cert.pem >/dev/null
