@@ -92,7 +92,11 @@ export LD_LIBRARY_PATH="$PCC_STATE/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
-  [ -e /tmp/.X11-unix/X77 ] || { Xvfb :77 -screen 0 1280x900x24 -nolisten tcp >/dev/null 2>&1 & sleep 2; }
+  if ! python3 -c "import socket; socket.socket(socket.AF_UNIX).connect('/tmp/.X11-unix/X77')" 2>/dev/null; then
+    rm -f /tmp/.X77-lock /tmp/.X11-unix/X77   # left by an Xvfb that was killed
+    setsid Xvfb :77 -screen 0 1280x900x24 -nolisten tcp >/dev/null 2>&1 < /dev/null &
+    for _ in $(seq 50); do [ -e /tmp/.X11-unix/X77 ] && break; sleep 0.1; done
+  fi
 fi
 
 inns() { ip netns exec pcc-pc "$@"; }
