@@ -236,7 +236,7 @@ namespace PcCheck
             return exe;
         }
 
-        static string HashOf(string path)
+        internal static string HashOf(string path)
         {
             using (var fs = File.OpenRead(path)) using (var sha = SHA256.Create())
             {
