@@ -12,6 +12,7 @@ namespace PcCheck
     public class DiskTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "pcc-disktest-" + Guid.NewGuid().ToString("N"));
+        readonly string oldMachine = Environment.GetEnvironmentVariable("PCC_MACHINE");
 
         public DiskTests()
         {
@@ -19,7 +20,7 @@ namespace PcCheck
             Environment.SetEnvironmentVariable("PCC_MACHINE", dir);
         }
 
-        public void Dispose() { Directory.Delete(dir, true); }
+        public void Dispose() { Environment.SetEnvironmentVariable("PCC_MACHINE", oldMachine); Directory.Delete(dir, true); }
 
         void Image(int n, long size)
         {

@@ -11,6 +11,7 @@ namespace PcCheck
     public class ErrorLogTests : IDisposable
     {
         readonly string machine = Path.Combine(Path.GetTempPath(), "pcc-evt-" + Guid.NewGuid().ToString("N"));
+        readonly string oldMachine = Environment.GetEnvironmentVariable("PCC_MACHINE");
 
         public ErrorLogTests()
         {
@@ -18,7 +19,7 @@ namespace PcCheck
             Environment.SetEnvironmentVariable("PCC_MACHINE", machine);
         }
 
-        public void Dispose() { Directory.Delete(machine, true); }
+        public void Dispose() { Environment.SetEnvironmentVariable("PCC_MACHINE", oldMachine); Directory.Delete(machine, true); }
 
         static string Ev(string provider, int id, int level, string time, string data = "", string message = "")
         {

@@ -8,15 +8,16 @@ namespace PcCheck
 {
     // Checks' WMI reads on a machine of the test's own (PCC_MACHINE is process-wide, hence the collection).
     [Collection("PCC_MACHINE")]
-    public class WmiTests
+    public class WmiTests : IDisposable
     {
-        // Until the event-log stand-in (issue 3) is in, Checks' shared lambda class cannot load, and
-        // with it Memory, Storage and DiskTargets.
+        readonly string dir = Path.Combine(Path.GetTempPath(), "pcc-wmi-" + Guid.NewGuid().ToString("N"));
+        readonly string oldMachine = Environment.GetEnvironmentVariable("PCC_MACHINE");
 
-        // Writes wmi.json ({namespace: {class: [instances]}}, ' for ") to a new folder and names it.
-        static void Machine(string namespaces)
+        public void Dispose() { Environment.SetEnvironmentVariable("PCC_MACHINE", oldMachine); Directory.Delete(dir, true); }
+
+        // Writes wmi.json ({namespace: {class: [instances]}}, ' for ") to the test's folder and names it.
+        void Machine(string namespaces)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "pcc-wmi-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "wmi.json"),
                 ("{'char16': ['MSFT_Partition.DriveLetter'], 'namespaces': {" + namespaces + "}}").Replace('\'', '"'));
