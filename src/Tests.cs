@@ -53,7 +53,7 @@ namespace PcCheck
             List<KeyValuePair<string, double>> top;
             double busy = CpuInfo.Busy(out top);
             string tempSource;
-            double startTemp = CpuTemp(out tempSource);
+            double startTemp = Checks.CpuTemp(out tempSource);
             // 한계 온도로 멈추는 건 실제 CPU 센서일 때만 (메인보드 ACPI 값은 CPU 온도가 아닐 수 있음)
             bool realSensor = tempSource != null && tempSource != Checks.AcpiSource;
             double tj = CpuJudge.TjMax(cpuName);
@@ -108,7 +108,7 @@ namespace PcCheck
                         long runs = 0, ms = sw.ElapsedMilliseconds;
                         for (int i = 0; i < n; i++) runs += Interlocked.Read(ref L.IntRuns[i]);
                         string src;
-                        var s = new CpuSample { Score = (runs - lastRuns) * unit * 1000 / Math.Max(1, ms - lastMs), ClockMHz = clk.Read(), TempC = CpuTemp(out src) };
+                        var s = new CpuSample { Score = (runs - lastRuns) * unit * 1000 / Math.Max(1, ms - lastMs), ClockMHz = clk.Read(), TempC = Checks.CpuTemp(out src) };
                         lastRuns = runs; lastMs = ms;
                         temps.Add(s.TempC);
                         done++;
@@ -207,14 +207,6 @@ namespace PcCheck
                 Details = th.Rows.Count > 0 ? th.Rows[0].Details : null
             });
             return rows;
-        }
-
-        // Checks.CpuTemp, or NaN when Checks cannot load here at all: its lambdas share one
-        // class with the event-log ones, which fails on a runtime without System.Diagnostics.Eventing.
-        static double CpuTemp(out string source)
-        {
-            try { return Checks.CpuTemp(out source); }
-            catch { source = null; return double.NaN; }
         }
 
         static string CpuDuration(int seconds)
@@ -690,17 +682,9 @@ namespace PcCheck
             var s = new DiskSignals();
             if (progress != null) progress(0, "SMART·오류 기록 확인 중...");
             Checks.FillDiskSmart(s, t.Number);
-            Row errRow;
-            try
-            {
-                int n;
-                s.IoErrors = Checks.DiskErrorCounts().TryGetValue(t.Number.ToString(), out n) ? n : 0;
-                errRow = Checks.DiskErrorRow(t.Number);
-            }
-            catch (Exception e)
-            {
-                errRow = new Row(G, "Windows 디스크 오류 기록 — 디스크 " + t.Number, "읽지 못함: " + e.Message, St.Info);
-            }
+            int n;
+            s.IoErrors = Checks.DiskErrorCounts().TryGetValue(t.Number.ToString(), out n) ? n : 0;
+            Row errRow = Checks.DiskErrorRow(t.Number);
 
             // 표면·임의 읽기 — 섹터 단위로 맞춘 위치와 길이
             int sector = t.Sector > 0 ? t.Sector : 512;
@@ -769,8 +753,7 @@ namespace PcCheck
                 string root = t.VolumeRoot, why = null;
                 if (root == null)
                 {
-                    try { tm = Checks.TryTempMount(t.Number); root = tm.Root; why = tm.Error; }
-                    catch (Exception e) { why = "임시 마운트를 하지 못함: " + e.Message; }
+                    tm = Checks.TryTempMount(t.Number); root = tm.Root; why = tm.Error;
                 }
                 try
                 {
