@@ -17,6 +17,7 @@ namespace PcCheck
         static readonly string Key = Environment.GetEnvironmentVariable("PCC_SERVER_KEY");
         static readonly string Data = Environment.GetEnvironmentVariable("PCC_SERVER_DATA");
         readonly List<string> log = new List<string>();
+        byte[] started;   // what the new copy was started from
         readonly ManualResetEvent exited = new ManualResetEvent(false);
 
         public AgentTests() { Directory.CreateDirectory(dir); Load(); }
@@ -147,6 +148,7 @@ namespace PcCheck
                 Start = (path, cmd) =>
                 {
                     log.Add(cmd);
+                    started = File.ReadAllBytes(path);
                     string g = Regex.Match(cmd, "/handoff:([0-9a-f]{32})").Groups[1].Value;
                     new Thread(() =>
                     {
@@ -186,6 +188,31 @@ namespace PcCheck
             Assert.Equal(new[] { "standby", "leave" }, log.Skip(1));
             Assert.Null(Handoff.HeldLock);
             Assert.False(File.Exists(Path.Combine(dir, "update.lock")));
+        }
+
+        // The installer swaps the install folder's copy for the one the download host serves; that
+        // new copy exits and the old bytes are put back.
+        [Fact]
+        public void UpdateWhoseNewCopyExitsPutsTheOldCopyBack()
+        {
+            HandOff(true);
+            string exe = Path.Combine(dir, "PCCheck.exe"), sub = Guid.NewGuid().ToString("N");
+            byte[] before = File.ReadAllBytes(exe), pe = new byte[Installer.MinBytes];
+            pe[0] = (byte)'M'; pe[1] = (byte)'Z'; pe[60] = 64; pe[64] = (byte)'P'; pe[65] = (byte)'E';
+            string served = Path.Combine(Data, "dl", sub, "PCCheck.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(served));
+            File.WriteAllBytes(served, pe);
+            var env = Agent.UpdateEnv;
+            Agent.UpdateEnv = () => { var e = env(); e.BaseUrl += sub + "/"; return e; };
+            try
+            {
+                int code;
+                Assert.StartsWith("UPDATE FAIL EXITED\n", Agent.Run(Handoff.UpdatePrefix + "1.0.69::" + Secure.HashOf(served), out code));
+                Assert.Equal(pe, started);
+                Assert.Equal(before, File.ReadAllBytes(exe));
+                Assert.Equal(new[] { "PCCheck.exe", "pccheck-server.ini" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+            }
+            finally { Directory.Delete(Path.GetDirectoryName(served), true); }
         }
     }
 }
