@@ -190,8 +190,8 @@ namespace PcCheck
             Assert.False(File.Exists(Path.Combine(dir, "update.lock")));
         }
 
-        // The installer swaps the install folder's copy for the one the download host serves; that
-        // new copy exits and the old bytes are put back.
+        // The installer swaps the install folder's copy (the running one) for the one the download
+        // host serves; that new copy exits and the old bytes are put back.
         [Fact]
         public void UpdateWhoseNewCopyExitsPutsTheOldCopyBack()
         {
@@ -203,12 +203,14 @@ namespace PcCheck
             Directory.CreateDirectory(Path.GetDirectoryName(served));
             File.WriteAllBytes(served, pe);
             var env = Agent.UpdateEnv;
-            Agent.UpdateEnv = () => { var e = env(); e.BaseUrl += sub + "/"; return e; };
+            var steps = new List<string>();
+            Agent.UpdateEnv = () => { var e = env(); e.BaseUrl += sub + "/"; e.SelfExe = exe; e.Fault = steps.Add; return e; };
             try
             {
                 int code;
                 Assert.StartsWith("UPDATE FAIL EXITED\n", Agent.Run(Handoff.UpdatePrefix + "1.0.69::" + Secure.HashOf(served), out code));
                 Assert.Equal(pe, started);
+                Assert.Equal(new[] { "rename-old", "rename-new" }, steps);
                 Assert.Equal(before, File.ReadAllBytes(exe));
                 Assert.Equal(new[] { "PCCheck.exe", "pccheck-server.ini" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
             }
