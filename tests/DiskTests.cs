@@ -9,18 +9,9 @@ namespace PcCheck
     // The kernel32 stand-in finds \\.\PhysicalDriveN in the folder named by PCC_MACHINE, which
     // these tests point at their own folder.
     [Collection("PCC_MACHINE")]
-    public class DiskTests : IDisposable
+    public class DiskTests : MachineFolderTest
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "pcc-disktest-" + Guid.NewGuid().ToString("N"));
-        readonly string oldMachine = Environment.GetEnvironmentVariable("PCC_MACHINE");
-
-        public DiskTests()
-        {
-            Directory.CreateDirectory(Path.Combine(dir, "disks"));
-            Environment.SetEnvironmentVariable("PCC_MACHINE", dir);
-        }
-
-        public void Dispose() { Environment.SetEnvironmentVariable("PCC_MACHINE", oldMachine); Directory.Delete(dir, true); }
+        public DiskTests() { Directory.CreateDirectory(Path.Combine(dir, "disks")); }
 
         void Image(int n, long size)
         {

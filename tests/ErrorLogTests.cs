@@ -8,18 +8,9 @@ namespace PcCheck
 {
     // Each test gives the event log stand-in its own machine folder through PCC_MACHINE.
     [Collection("PCC_MACHINE")]
-    public class ErrorLogTests : IDisposable
+    public class ErrorLogTests : MachineFolderTest
     {
-        readonly string machine = Path.Combine(Path.GetTempPath(), "pcc-evt-" + Guid.NewGuid().ToString("N"));
-        readonly string oldMachine = Environment.GetEnvironmentVariable("PCC_MACHINE");
-
-        public ErrorLogTests()
-        {
-            Directory.CreateDirectory(Path.Combine(machine, "eventlog"));
-            Environment.SetEnvironmentVariable("PCC_MACHINE", machine);
-        }
-
-        public void Dispose() { Environment.SetEnvironmentVariable("PCC_MACHINE", oldMachine); Directory.Delete(machine, true); }
+        public ErrorLogTests() { Directory.CreateDirectory(Path.Combine(dir, "eventlog")); }
 
         static string Ev(string provider, int id, int level, string time, string data = "", string message = "")
         {
@@ -32,7 +23,7 @@ namespace PcCheck
 
         void WriteLog(string log, IEnumerable<string> events)
         {
-            File.WriteAllText(Path.Combine(machine, "eventlog", log + ".xml"), "<Events>" + string.Concat(events) + "</Events>");
+            File.WriteAllText(Path.Combine(dir, "eventlog", log + ".xml"), "<Events>" + string.Concat(events) + "</Events>");
         }
 
         [Fact]
@@ -76,7 +67,7 @@ namespace PcCheck
                 Assert.Empty(errors);
                 Assert.True(File.Exists(Path.Combine(s.Dir, "summary.json")) && File.Exists(Path.Combine(s.Dir, "Application.evtx")));
                 Assert.Equal(3, s.Before.Total);
-                Assert.DoesNotContain("<Event>", File.ReadAllText(Path.Combine(machine, "eventlog", "System.xml")));
+                Assert.DoesNotContain("<Event>", File.ReadAllText(Path.Combine(dir, "eventlog", "System.xml")));
 
                 string now = DateTime.UtcNow.ToString("o");
                 WriteLog("System", new[] { Ev("Microsoft-Windows-WHEA-Logger", 17, 3, now), Ev("disk", 7, 2, now, @"\Device\Harddisk2\DR2", @"\Device\Harddisk2\DR2 장치에 잘못된 블록이 있습니다."),

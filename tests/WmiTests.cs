@@ -8,20 +8,13 @@ namespace PcCheck
 {
     // Checks' WMI reads on a machine of the test's own (PCC_MACHINE is process-wide, hence the collection).
     [Collection("PCC_MACHINE")]
-    public class WmiTests : IDisposable
+    public class WmiTests : MachineFolderTest
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "pcc-wmi-" + Guid.NewGuid().ToString("N"));
-        readonly string oldMachine = Environment.GetEnvironmentVariable("PCC_MACHINE");
-
-        public void Dispose() { Environment.SetEnvironmentVariable("PCC_MACHINE", oldMachine); Directory.Delete(dir, true); }
-
-        // Writes wmi.json ({namespace: {class: [instances]}}, ' for ") to the test's folder and names it.
+        // Writes wmi.json ({namespace: {class: [instances]}}, ' for ") to the test's machine folder.
         void Machine(string namespaces)
         {
-            Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "wmi.json"),
                 ("{'char16': ['MSFT_Partition.DriveLetter'], 'namespaces': {" + namespaces + "}}").Replace('\'', '"'));
-            Environment.SetEnvironmentVariable("PCC_MACHINE", dir);
         }
 
         const string Storage = "'root\\\\Microsoft\\\\Windows\\\\Storage': {";
