@@ -593,8 +593,23 @@ namespace PcCheck {
             // the window.
             body = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, BackColor = CBg, Margin = new Padding(0) };
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            KeepRowsTall(body);
             page.Controls.Add(body);
             return page;
+        }
+
+        // Mono measures a table with its columns at their contents' unwrapped width, so a wrapped
+        // label counts as one line, a button row as unwrapped, and the table comes out too short.
+        // A table whose columns share its width evenly is held as tall as its rows are at its real
+        // width; setting MinimumSize lays out the table around it again.
+        private static void KeepRowsTall(TableLayoutPanel t) {
+            t.Layout += (s, e) => {
+                Control[] cs = t.Controls.Cast<Control>().ToArray();
+                int w = t.DisplayRectangle.Width / t.ColumnCount, h = t.Padding.Vertical;
+                for (int i = 0; i < cs.Length; i += t.ColumnCount)
+                    h += cs.Skip(i).Take(t.ColumnCount).Max(c => c.GetPreferredSize(new Size(w - c.Margin.Horizontal, 0)).Height + c.Margin.Vertical);
+                t.MinimumSize = new Size(0, h);
+            };
         }
 
         // 카드 = 흰 바탕 + 연한 테두리 (본문 안에서 묶음을 구분)
@@ -605,7 +620,7 @@ namespace PcCheck {
                 Margin = new Padding(0, 0, 0, S(10)) };
             // Only one-column cards get a default column style; callers of wider cards add their
             // own.
-            if (columns == 1) card.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            if (columns == 1) { card.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); KeepRowsTall(card); }
             card.Paint += (s, e) => { using (Pen pen = new Pen(CLine)) e.Graphics.DrawRectangle(pen, 0, 0, card.Width - 1, card.Height - 1); };
             // The border is drawn at the current size, so a resize repaints it.
             card.Resize += (s, e) => card.Invalidate();
@@ -911,6 +926,7 @@ namespace PcCheck {
                 ColumnCount = 2, Margin = new Padding(0, S(8), 0, 0), BackColor = CBg };
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            KeepRowsTall(grid);
 
             Action<string, string, string, Action> card = (title, desc, btn, run) => {
                 TableLayoutPanel c = Card(1);
