@@ -1226,7 +1226,6 @@ namespace PcCheck {
         // 테스트 프로그램을 받아 실행한다. 받는 중에 다시 누르면 멈출지 묻는다.
         // mirror: 진행 문구를 함께 보여 줄 라벨, localZip: 사용자가 직접 고른 파일.
         private void RunTestTool(TestTools.Tool t, Label mirror = null, string localZip = null) {
-            testToolMirror = mirror;
             // A second press during a download does not start another one; it only offers to stop.
             // The cancel flag is volatile because the download polls it from another thread.
             if (testToolBusy) {
@@ -1236,6 +1235,7 @@ namespace PcCheck {
                 }
                 return;
             }
+            testToolMirror = mirror;
             // Installer-type tools (Installed set) go through BigToolStart, which may launch an
             // existing install or decline. A file the user picked after a failure skips that
             // prompt.
@@ -1264,7 +1264,7 @@ namespace PcCheck {
                         drvNote = CpuTempSensor.EnsureDriverForTool(() => ui(() => testToolNote.Text = "「" + t.Name + "」 온도 드라이버(PawnIO) 설치 중…"));
                 } catch (OperationCanceledException) { canceled = true; }
                 catch (TestTools.AllSourcesFailedException ex) { allFailed = true; err = ex.Message; }
-                catch (WebException ex) { HttpWebResponse hr = ex.Response as HttpWebResponse; err = hr != null && hr.StatusCode == HttpStatusCode.NotFound ? "서버에 파일이 없습니다(" + TestTools.BaseUrl + ")." : "받지 못했습니다: " + ex.Message; }
+                catch (WebException ex) { HttpWebResponse hr = ex.Response as HttpWebResponse; err = hr != null && hr.StatusCode == HttpStatusCode.NotFound ? "서버에 파일이 없습니다(" + TestTools.BaseUrl + ")." : "받지 못했습니다: " + ex.Message; if (hr != null) hr.Close(); }
                 catch (Exception ex) { err = ex.Message; }
                 // Every outcome lands here on the UI thread and clears testToolBusy first, so the
                 // next press is accepted.
@@ -1830,7 +1830,8 @@ namespace PcCheck {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 // UTF8Encoding(true) writes a byte order mark, so editors that check for it read
                 // the Korean text as UTF-8.
-                File.WriteAllText(dlg.FileName, PcCheck.Report.Build(allRows), new UTF8Encoding(true));
+                try { File.WriteAllText(dlg.FileName, PcCheck.Report.Build(allRows), new UTF8Encoding(true)); }
+                catch (Exception ex) { MessageBox.Show(this, "저장하지 못했습니다: " + ex.Message, "오류"); return; }
                 status.Text = "보고서 저장: " + dlg.FileName;
             }
         }
