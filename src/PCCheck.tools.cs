@@ -139,9 +139,11 @@ namespace PcCheck
         // 그 도구가 남긴 것을 지웁니다 — 받은 압축·거기서 푼 폴더.
         internal static void Cleanup(Tool t)
         {
-            string zip = Path.Combine(Dir, t.File);
+            // The same file Prepare picked: File32 on a 32-bit system that has one.
+            string file = !Environment.Is64BitOperatingSystem && t.File32 != null ? t.File32 : t.File;
+            string zip = Path.Combine(Dir, file);
             try { if (File.Exists(zip)) File.Delete(zip); } catch { }
-            try { var sub = Path.Combine(Dir, Path.GetFileNameWithoutExtension(t.File)); if (Directory.Exists(sub)) Directory.Delete(sub, true); } catch { }
+            try { var sub = Path.Combine(Dir, Path.GetFileNameWithoutExtension(file)); if (Directory.Exists(sub)) Directory.Delete(sub, true); } catch { }
         }
 
         internal static void BeforeRun(Tool t, string exe)
@@ -324,11 +326,14 @@ namespace PcCheck
                     catch (OperationCanceledException) { throw; }
                     catch (WebException web)   // 끊김은 이어받기, 명확한 4xx(404·403)는 다음 출처로
                     {
-                        var res = web.Response as HttpWebResponse;
-                        err = res != null ? ("HTTP " + (int)res.StatusCode) : web.Status.ToString();
-                        // 4xx will not change on retry. Everything else, including timeouts, stays
-                        // on this source.
-                        if (res != null && (int)res.StatusCode >= 400 && (int)res.StatusCode < 500) break;
+                        // The error answer is closed, so it does not hold a connection to the host.
+                        using (var res = web.Response as HttpWebResponse)
+                        {
+                            err = res != null ? ("HTTP " + (int)res.StatusCode) : web.Status.ToString();
+                            // 4xx will not change on retry. Everything else, including timeouts,
+                            // stays on this source.
+                            if (res != null && (int)res.StatusCode >= 400 && (int)res.StatusCode < 500) break;
+                        }
                     }
                     catch (InvalidDataException ide) { err = ide.Message; try { File.Delete(tmp); } catch { } break; }   // 출처가 틀림(크기) — 조각 지우고 다음 출처
                     catch (IOException ioe) { err = ioe.Message; }   // 끊김 — 이어받기
