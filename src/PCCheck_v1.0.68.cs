@@ -350,7 +350,7 @@ namespace PcCheck
         /// 2n+1, and a run before the closing quote becomes 2n. For example, a\"b becomes "a\\\"b"
         /// and C:\x y\ becomes "C:\x y\\".
         /// </summary>
-        static string QuoteArg(string arg)
+        internal static string QuoteArg(string arg)
         {
             // An empty argument is quoted as "" so it survives as its own argument instead of
             // vanishing.

@@ -239,7 +239,7 @@ namespace PcCheck
                 List<string> na = new List<string>(args ?? new string[0]);
                 // /updated is added at most once, even when it is already among args.
                 if (!na.Contains("/updated")) na.Add("/updated");
-                Process.Start(new ProcessStartInfo { FileName = exe, Arguments = string.Join(" ", na.ToArray()), UseShellExecute = !Checks.IsAdmin });
+                Process.Start(new ProcessStartInfo { FileName = exe, Arguments = string.Join(" ", na.ConvertAll(Program.QuoteArg).ToArray()), UseShellExecute = !Checks.IsAdmin });
                 return true;
             }
             catch
