@@ -207,7 +207,7 @@ namespace PcCheck
                     // ir.Lock instead.
                     HeldLock = ir.Lock;   // kept until this process exits
                     code = 0;
-                    return "UPDATE OK 1.0.68->" + ver + " pid=" + child.Pid
+                    return "UPDATE OK " + Updater.Current + "->" + ver + " pid=" + child.Pid
                         + "\n새 판이 준비됐습니다. 이 PCC 는 결과를 보낸 뒤 끝납니다.";
                 }
             }
@@ -332,8 +332,9 @@ namespace PcCheck
                 h = handle;
                 Pid = pid; ev = new ManualResetEvent(false);
                 // The process handle becomes signalled when the process exits, so Exited works in
-                // WaitAny. ownsHandle is false.
-                ev.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(handle, false);
+                // WaitAny. ownsHandle is true, so the handle is closed when the wait handle is
+                // released.
+                ev.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(handle, true);
             }
             public int Pid { get; private set; }
             public WaitHandle Exited { get { return ev; } }
