@@ -483,9 +483,9 @@ namespace PcCheck {
   bool SetupMemory(ActiveTextureFn activeTex, out uint progMem) {
    progMem=0;
    if (!Fixed || activeTex==null) { MemSkip="OpenGL 기능 부족(화면 밖 버퍼·다중 텍스처)"; return false; }
+   var tex=new uint[4];
    try {
     while (glGetError()!=0) { }
-    var tex=new uint[4];
     // Four 64 MB textures make 256 MB, each filled with its own seed (0, 41, 82, 123).
     for (int i=0;i<4;i++) tex[i]=NewTexture(TexSize,TexSize,GL_NEAREST,null);
     if (glGetError()!=0) { glDeleteTextures(4,tex); MemSkip="그래픽 메모리 256MB를 확보하지 못함"; return false; }
@@ -511,9 +511,10 @@ namespace PcCheck {
     }
     activeTex(GL_TEXTURE0);
     glFinish();
-    if (glGetError()!=0) { MemSkip="메모리 집중 준비 중 OpenGL 오류"; return false; }
+    if (glGetError()!=0) { glDeleteTextures(4,tex); MemSkip="메모리 집중 준비 중 OpenGL 오류"; return false; }
     return true;
    } catch (Exception ex) {
+    glDeleteTextures(4,tex);   // names not yet made are 0, which GL ignores
     MemSkip="준비 실패: "+ex.Message;
     return false;
    }

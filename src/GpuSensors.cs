@@ -259,7 +259,7 @@ namespace PcCheck
                                 // applies to power: 875 becomes 87.5 %.
                                 if (temp > 0)     s.TempC     = temp / 10.0;
                                 if (power > 0)    s.PowerPct  = power / 10.0;
-                                s.FanRpm = fan;
+                                if (fan > 0)      s.FanRpm    = fan;
                             }
                             list.Add(s);
                         }
