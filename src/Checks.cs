@@ -667,18 +667,18 @@ namespace PcCheck
             var ranked = groups.OrderByDescending(kv => kv.Value).ToList();
             string value = total + "건 · 최근 " + newest.Value.ToString("yyyy-MM-dd HH:mm")
                          + " · " + string.Join(", ", ranked.Take(3).Select(kv => kv.Key + " " + kv.Value + "건")) + (ranked.Count > 3 ? " 외" : "");
-            var sb2 = new StringBuilder();
-            sb2.AppendLine(item + " — " + meaning);
-            sb2.AppendLine("최근 30일 " + total + "건 (항목마다 최근 5건까지 표시, 최신순)");
+            var details = new StringBuilder();
+            details.AppendLine(item + " — " + meaning);
+            details.AppendLine("최근 30일 " + total + "건 (항목마다 최근 5건까지 표시, 최신순)");
             foreach (var kv in ranked)
             {
-                sb2.AppendLine();
-                sb2.AppendLine("■ " + kv.Key + " — " + kv.Value + "건");
-                sb2.Append(samples[kv.Key]);
+                details.AppendLine();
+                details.AppendLine("■ " + kv.Key + " — " + kv.Value + "건");
+                details.Append(samples[kv.Key]);
             }
             // The count compared is the total across all groups. With warnAt 10, ten crashes give
             // Warn and nine give Info; there is no Bad level.
-            return new Row(g, item, value, total >= warnAt ? St.Warn : St.Info) { Details = sb2.ToString() };
+            return new Row(g, item, value, total >= warnAt ? St.Warn : St.Info) { Details = details.ToString() };
         }
 
         static List<Row> Cpu()
@@ -757,12 +757,12 @@ namespace PcCheck
         {
             var rows = new List<Row>();
             Dictionary<string, GpuReg> reg = GpuRegistry();
-            List<GpuSensors.Snapshot> cache = GpuSensors.Nvidia();
-            List<GpuSensors.Snapshot> drv = GpuSensors.Kmt();
+            List<GpuSensors.Snapshot> nvidiaSnaps = GpuSensors.Nvidia();
+            List<GpuSensors.Snapshot> kmtSnaps = GpuSensors.Kmt();
             foreach (ManagementObject v in Wmi("SELECT Name, DriverVersion, DriverDate, ConfigManagerErrorCode, AdapterRAM, PNPDeviceID, CurrentHorizontalResolution, CurrentVerticalResolution, CurrentRefreshRate FROM Win32_VideoController"))
             {
                 string name = Str(v, "Name");
-                string f = Str(v, "PNPDeviceID");
+                string pnpId = Str(v, "PNPDeviceID");
                 long err = Num(v, "ConfigManagerErrorCode");
                 bool basic = name.IndexOf("Basic Display", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("기본 디스플레이", StringComparison.OrdinalIgnoreCase) >= 0;
                 // A device error code outranks the basic-driver warning.
@@ -770,8 +770,8 @@ namespace PcCheck
                 string state = err > 0 ? "장치 오류 (코드 " + err + ")" : basic ? "기본 드라이버 사용 중 — 그래픽 드라이버 설치 필요" : "정상 작동";
                 rows.Add(new Row("그래픽카드", name, state, st));
                 GpuReg gr; reg.TryGetValue(name, out gr);
-                string vendor = f.Contains("VEN_10DE") ? "NVIDIA" : f.Contains("VEN_1002") ? "AMD" : f.Contains("VEN_8086") ? "Intel" : "";
-                Match ids = Regex.Match(f, "VEN_([0-9A-F]{4})&DEV_([0-9A-F]{4})");
+                string vendor = pnpId.Contains("VEN_10DE") ? "NVIDIA" : pnpId.Contains("VEN_1002") ? "AMD" : pnpId.Contains("VEN_8086") ? "Intel" : "";
+                Match ids = Regex.Match(pnpId, "VEN_([0-9A-F]{4})&DEV_([0-9A-F]{4})");
                 var meta = new List<string>();
                 if (vendor.Length > 0) meta.Add(vendor);
                 if (gr != null && !string.IsNullOrEmpty(gr.Chip) && gr.Chip != name) meta.Add(gr.Chip);
@@ -779,7 +779,7 @@ namespace PcCheck
                 if (meta.Count > 0) rows.Add(new Row("그래픽카드", "  제조사 / 칩", string.Join(" · ", meta), St.Info));
                 // The first sensor list is preferred, and the second is used only when the first
                 // has no entry for this name.
-                GpuSensors.Snapshot snap = cache.FirstOrDefault(x => x.Name == name) ?? drv.FirstOrDefault(x => x.Name == name);
+                GpuSensors.Snapshot snap = nvidiaSnaps.FirstOrDefault(x => x.Name == name) ?? kmtSnaps.FirstOrDefault(x => x.Name == name);
                 // real gates every use of live memory, link and BAR1 figures below. Other
                 // snapshots lack them.
                 bool real = snap != null && snap.Source == "nvidia-smi";
@@ -813,13 +813,12 @@ namespace PcCheck
                 int pcieMax = real && snap.PcieGenHostMax > 0
                     ? (snap.PcieGenMax > 0 ? Math.Min(snap.PcieGenHostMax, snap.PcieGenMax) : snap.PcieGenHostMax)
                     : -1;
-                Row bus = PciLink("그래픽카드", f, pcieMax, real ? snap.PcieGen : -1, real ? snap.PcieWidth : -1);
+                Row bus = PciLink("그래픽카드", pnpId, pcieMax, real ? snap.PcieGen : -1, real ? snap.PcieWidth : -1);
                 if (bus != null)
                 {
                     if (real && snap.PcieGen > 0)
                     {
-                        string live = " · 실시간 Gen" + snap.PcieGen + " x" + snap.PcieWidth + " (쉴 때는 절전으로 낮아지는 게 정상)";
-                        bus.Value += live;
+                        bus.Value += " · 실시간 Gen" + snap.PcieGen + " x" + snap.PcieWidth + " (쉴 때는 절전으로 낮아지는 게 정상)";
                     }
                     rows.Add(bus);
                 }
@@ -884,10 +883,9 @@ namespace PcCheck
             // the card was reseated.
             bool liveWins = liveWidth > cw;
             St st = St.Ok;
-            string norm = boardLimit && boardGen < ms && curGen >= sMax
+            note = boardLimit && boardGen < ms && curGen >= sMax
                 ? "정상 — 메인보드가 " + Gen(boardGen) + "까지만 지원해 그래픽카드 최대보다 낮은 것"
                 : "정상 — 최대 속도·폭으로 연결됨";
-            note = norm;
             if (liveWins && curWidth >= wMax) note += " (Windows 기록 x" + cw + "는 재장착 전 값 — 빠른 시작으로 켜면 갱신되지 않음, 다시 시작하면 맞춰짐)";
             // Width is judged before speed, and the two branches exclude each other, so only one
             // cause is reported. A narrow width is the only Warn outcome.
@@ -1047,7 +1045,7 @@ namespace PcCheck
                                 // sizes of 2 GiB and up positive: -2147483648 becomes 2147483648.
                                 if (mem is long) bytes = (long)mem;
                                 else if (mem is int) bytes = (uint)(int)mem;
-                                else if (mem is byte[] && ((byte[])mem).Length >= 4) bytes = (long)BitConverter.ToUInt32((byte[])mem, 0);
+                                else if (mem is byte[] && ((byte[])mem).Length >= 4) bytes = BitConverter.ToUInt32((byte[])mem, 0);
                                 // 같은 DriverDesc 가 여러 개면 먼저 나온 항목을 쓴다
                                 if (map.ContainsKey(name)) continue;
                                 string bios = RegText(k.GetValue("HardwareInformation.BiosString"));
@@ -1178,9 +1176,9 @@ namespace PcCheck
                 // Free space as a percentage of the total. Under 5% is Bad and under 10% is Warn.
                 double free = di.TotalFreeSpace * 100.0 / di.TotalSize;
                 string dl = di.Name.TrimEnd('\\');
-                string short2 = dl + (di.VolumeLabel.Length > 0 ? " " + di.VolumeLabel : "");
+                string driveLabel = dl + (di.VolumeLabel.Length > 0 ? " " + di.VolumeLabel : "");
                 string detail; diskNames.TryGetValue(dl, out detail);
-                rows.Add(new Row("저장장치", "드라이브 " + short2, string.Format("여유 {0} / {1} ({2:0}%) · {3}{4}",
+                rows.Add(new Row("저장장치", "드라이브 " + driveLabel, string.Format("여유 {0} / {1} ({2:0}%) · {3}{4}",
                     Size(di.TotalFreeSpace), Size(di.TotalSize), free, di.DriveFormat, detail != null ? " · " + detail : ""),
                     free < 5 ? St.Bad : free < 10 ? St.Warn : St.Ok));
             }
@@ -1303,11 +1301,10 @@ namespace PcCheck
                     if (Convert.ToUInt32(r["ReturnValue"]) != 0) continue;
                     // The object still holds the old DriveLetter until it is re-read.
                     p.Get();                                             // DriveLetter 재읽기
-                    char assigned0 = PartLetter(p);
+                    assigned = PartLetter(p);
                     // A value below 'A' means no usable letter came back, so this partition is
                     // skipped.
-                    if (assigned0 < 'A') continue;
-                    assigned = assigned0;
+                    if (assigned < 'A') continue;
                 }
                 catch { continue; }
 
@@ -1474,10 +1471,10 @@ namespace PcCheck
 
             // The router ping uses the first gateway found, which the ordering above puts on an
             // internet-facing adapter.
-            IPAddress want = active.Select(Gateway).FirstOrDefault(g => g != null);
-            rows.Add(want == null
+            IPAddress gateway = active.Select(Gateway).FirstOrDefault(g => g != null);
+            rows.Add(gateway == null
                 ? new Row("네트워크", "공유기 응답", "기본 게이트웨이 없음 — 인터넷에 연결할 수 없음", St.Bad)
-                : PingRow("네트워크", "공유기 응답 (" + want + ")", want.ToString(), 10));
+                : PingRow("네트워크", "공유기 응답 (" + gateway + ")", gateway.ToString(), 10));
             // 100 ms is the slow threshold for the internet ping, against 10 ms for the router.
             rows.Add(PingRow("네트워크", "인터넷 응답 (" + InternetHost + ")", InternetHost, 100));
 
@@ -1901,7 +1898,7 @@ namespace PcCheck
             int n = 0;
             DateTime? newest = null;
             var q = new EventLogQuery("System", PathType.LogName,
-                "*[System[Provider[@Name='disk'] and (EventID=7 or EventID=11 or EventID=51 or EventID=153) and " + Last30Days + "]]") { ReverseDirection = true };
+                "*[System[" + FDisk + " and " + Last30Days + "]]") { ReverseDirection = true };
             using (var reader = new EventLogReader(q))
             {
                 EventRecord e;
