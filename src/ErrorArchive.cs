@@ -14,9 +14,6 @@ namespace PcCheck
     // 센 개수를 잃지 않도록 비울 때 evtx 파일을 원본 그대로 archive 에 보관한다.
     internal static class ErrorArchive
     {
-        /// <summary>
-        /// Not read anywhere in this file.
-        /// </summary>
         public const int Keep = 10;
 
         public static readonly string[] Logs = { "Application", "System" };

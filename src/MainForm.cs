@@ -105,8 +105,8 @@ namespace PcCheck {
             // The static entry points (ShowScanRows, ForHandoff, HideTrayForExit, AutoRunChanged)
             // reach the window only through this reference.
             current = this;
-            // The version text also appears in the rail label, the tray tooltip and the archive
-            // call. Keep all of them equal.
+            // The version text also appears in the rail label and the tray tooltip. Keep all of
+            // them equal to Updater.Current.
             Text = "PC 점검 도구  v1.0.68" + (Checks.IsAdmin ? " (관리자)" : "");
             Font = new Font("맑은 고딕", 9.5f);
             // Read once here. Every later S() call uses this value, so a DPI change while the
@@ -455,14 +455,14 @@ namespace PcCheck {
                 f.StartPosition = FormStartPosition.CenterParent;
                 f.ClientSize = new Size(S(460), S(210));
                 f.Font = Font;
-                CheckBox cb1 = new CheckBox();
-                cb1.Text = "로그온하면 트레이로 시작 (창을 닫으면 항상 트레이로 숨고, 종료는 트레이 메뉴에서)";
-                cb1.Checked = AutoRun.Tray;
-                cb1.Left = S(16); cb1.Top = S(16); cb1.Width = S(430); cb1.Height = S(40);
-                CheckBox cb2 = new CheckBox();
-                cb2.Text = "자동 재실행 — 꺼지거나 죽으면 1분 안에 다시 실행 (재부팅 후에도 유지)";
-                cb2.Checked = AutoRun.KeepAlive;
-                cb2.Left = S(16); cb2.Top = S(60); cb2.Width = S(430); cb2.Height = S(40);
+                CheckBox trayBox = new CheckBox();
+                trayBox.Text = "로그온하면 트레이로 시작 (창을 닫으면 항상 트레이로 숨고, 종료는 트레이 메뉴에서)";
+                trayBox.Checked = AutoRun.Tray;
+                trayBox.Left = S(16); trayBox.Top = S(16); trayBox.Width = S(430); trayBox.Height = S(40);
+                CheckBox keepAliveBox = new CheckBox();
+                keepAliveBox.Text = "자동 재실행 — 꺼지거나 죽으면 1분 안에 다시 실행 (재부팅 후에도 유지)";
+                keepAliveBox.Checked = AutoRun.KeepAlive;
+                keepAliveBox.Left = S(16); keepAliveBox.Top = S(60); keepAliveBox.Width = S(430); keepAliveBox.Height = S(40);
                 Label note = new Label();
                 note.Text = "PCManager 에서도 켜고 끌 수 있습니다.";
                 note.Left = S(16); note.Top = S(108); note.Width = S(430); note.Height = S(40);
@@ -471,11 +471,11 @@ namespace PcCheck {
                 ok.Text = "적용"; ok.DialogResult = DialogResult.OK; ok.Left = S(260); ok.Top = S(160); ok.Width = S(90); ok.Height = S(32);
                 Button cancel = new Button();
                 cancel.Text = "취소"; cancel.DialogResult = DialogResult.Cancel; cancel.Left = S(356); cancel.Top = S(160); cancel.Width = S(90); cancel.Height = S(32);
-                f.Controls.AddRange(new Control[] { cb1, cb2, note, ok, cancel });
+                f.Controls.AddRange(new Control[] { trayBox, keepAliveBox, note, ok, cancel });
                 f.AcceptButton = ok;
                 f.CancelButton = cancel;
                 if (f.ShowDialog(this) != DialogResult.OK) return;
-                string msg = AutoRun.Set(cb1.Checked, cb2.Checked);
+                string msg = AutoRun.Set(trayBox.Checked, keepAliveBox.Checked);
                 UpdateTray();
                 MessageBox.Show(this, msg, "자동 실행 설정", MessageBoxButtons.OK, msg.StartsWith("실패") ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
             }
@@ -796,13 +796,13 @@ namespace PcCheck {
                     card.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
                     card.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
                     card.Margin = new Padding(0, 0, 0, S(8));
-                    Label badge2 = Badge(r.Status == St.Bad ? "× 경고" : "△ 주의", r.Status);
+                    Label problemBadge = Badge(r.Status == St.Bad ? "× 경고" : "△ 주의", r.Status);
                     TableLayoutPanel text = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Fill,
                         ColumnCount = 1, Margin = new Padding(0), BackColor = Color.White };
                     text.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
                     text.Controls.Add(Txt(r.Group + " · " + (r.Item ?? "").Trim(), CText, true));
                     text.Controls.Add(Txt(r.Value ?? "", CMuted));
-                    card.Controls.Add(badge2, 0, 0);
+                    card.Controls.Add(problemBadge, 0, 0);
                     card.Controls.Add(text, 1, 0);
                     if (r.Details != null) {
                         Button d = StyledButton("상세 보기", false);
@@ -1176,10 +1176,10 @@ namespace PcCheck {
             // PE and 32-bit Windows are refused before anything is downloaded.
             if (Checks.IsWindowsPE) { MessageBox.Show(this, "PE 환경에서는 설치형 벤치마크를 쓸 수 없습니다(설치·그래픽 드라이버·.NET이 없음).", "테스트 프로그램", MessageBoxButtons.OK, MessageBoxIcon.Information); return false; }
             if (!Environment.Is64BitOperatingSystem) { MessageBox.Show(this, "「" + t.Name + "」은(는) 64비트 Windows 전용입니다.", "테스트 프로그램", MessageBoxButtons.OK, MessageBoxIcon.Information); return false; }
-            string ex = t.Installed();
-            if (ex != null) {
-                try { Secure.Launch(ex, "", Path.GetDirectoryName(ex)); testToolNote.Text = "「" + t.Name + "」 실행함 · 설치 위치: " + Path.GetDirectoryName(ex); }
-                catch (Exception ex2) { testToolNote.Text = "「" + t.Name + "」 실행 실패: " + ex2.Message; }
+            string installedExe = t.Installed();
+            if (installedExe != null) {
+                try { Secure.Launch(installedExe, "", Path.GetDirectoryName(installedExe)); testToolNote.Text = "「" + t.Name + "」 실행함 · 설치 위치: " + Path.GetDirectoryName(installedExe); }
+                catch (Exception ex) { testToolNote.Text = "「" + t.Name + "」 실행 실패: " + ex.Message; }
                 return false;
             }
             // 공간이 부족하면 받지 않고 멈춘다.
@@ -1483,7 +1483,7 @@ namespace PcCheck {
             string when = lastScan.HasValue ? "  ·  마지막 점검 " + lastScan.Value.ToString("HH:mm") + (lastScanStopped ? " (중지됨)" : "") : "";
             if (allRows.Count == 0) {
                 summaryLabel.Text = busy ? "점검 중..." : "아직 점검 결과가 없습니다 — [기본 점검]을 누르세요";
-                summaryLabel.ForeColor = Color.FromArgb(89, 104, 123);
+                summaryLabel.ForeColor = CMuted;
             } else if (bad == 0 && warn == 0) {
                 summaryLabel.Text = "문제 없음" + when;
                 summaryLabel.ForeColor = Color.FromArgb(22, 128, 61);
@@ -1534,14 +1534,14 @@ namespace PcCheck {
             string conn;
             if (!Uploader.Configured) conn = "서버: 설정 없음";
             else {
-                long ok = Uploader.PollOkTicks, fail = Uploader.PollFailTicks;
-                if (ok == 0 && fail == 0) conn = "서버: 확인 중";
+                long okTicks = Uploader.PollOkTicks, failTicks = Uploader.PollFailTicks;
+                if (okTicks == 0 && failTicks == 0) conn = "서버: 확인 중";
                 else {
                     // Counts as connected only when the last success is no older than the last
                     // failure and is under 60 seconds old. Ticks are UTC at 100 ns each. Example:
                     // a success 30 s ago and a failure 10 s ago means not connected.
-                    bool up = ok >= fail && (DateTime.UtcNow.Ticks - ok) < TimeSpan.FromSeconds(60).Ticks;
-                    conn = "서버: " + (up ? "연결됨" : "연결 안 됨" + (ok > 0 ? " (마지막 " + new DateTime(ok, DateTimeKind.Utc).ToLocalTime().ToString("HH:mm") + ")" : ""));
+                    bool up = okTicks >= failTicks && (DateTime.UtcNow.Ticks - okTicks) < TimeSpan.FromSeconds(60).Ticks;
+                    conn = "서버: " + (up ? "연결됨" : "연결 안 됨" + (okTicks > 0 ? " (마지막 " + new DateTime(okTicks, DateTimeKind.Utc).ToLocalTime().ToString("HH:mm") + ")" : ""));
                 }
             }
             infoLabel.Text = conn + "  ·  " + (closeToTray ? "닫으면 트레이로 (종료는 트레이 메뉴)" : "닫으면 종료");
@@ -1601,7 +1601,7 @@ namespace PcCheck {
             it.SubItems.Add(r.Details != null ? r.Value + "   ▶ 더블클릭(Enter)하여 상세 보기" : r.Value);
             string mark = r.Status == St.Bad ? "× " : r.Status == St.Warn ? "△ " : "";
             ListViewItem.ListViewSubItem stSub = it.SubItems.Add(mark + PcCheck.Report.StatusText(r.Status));
-            Color bg = r.Status == St.Bad ? Color.FromArgb(253, 236, 236)
+            Color bg = r.Status == St.Bad ? CBadBg
                 : r.Status == St.Warn ? Color.FromArgb(255, 247, 228) : Color.White;
             foreach (ListViewItem.ListViewSubItem sub in it.SubItems) sub.BackColor = bg;
             stSub.ForeColor = r.Status == St.Ok ? Color.FromArgb(22, 128, 61)
@@ -1898,7 +1898,7 @@ namespace PcCheck {
             UseWaitCursor = true;
             try {
                 if (mode == 0) {
-                    try { saved = ErrorArchive.Create(memo, "1.0.68", out fail); }
+                    try { saved = ErrorArchive.Create(memo, Updater.Current, out fail); }
                     catch (Exception e) { fail.Add("보관 폴더: " + e.Message); }
                 } else foreach (string log in ErrorArchive.Logs) {
                     try {
@@ -1929,8 +1929,8 @@ namespace PcCheck {
             List<ErrorArchive.Summary> all = ErrorArchive.List();
             // Up to ten archives are kept. Entries after the tenth in ErrorArchive.List order are
             // offered for deletion; with 13 archives, three are listed.
-            if (all.Count <= 10) return;
-            List<ErrorArchive.Summary> old = all.Skip(10).ToList();
+            if (all.Count <= ErrorArchive.Keep) return;
+            List<ErrorArchive.Summary> old = all.Skip(ErrorArchive.Keep).ToList();
             if (MessageBox.Show(this,
                 "보관한 오류 기록이 " + all.Count + "개입니다. 오래된 " + old.Count + "개를 지울까요?\n\n" +
                 string.Join("\n", old.Select(x => x.ClearedAt.ToString("yyyy-MM-dd HH:mm") + (x.Memo != null ? "  " + x.Memo : "")).ToArray()),
