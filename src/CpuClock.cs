@@ -14,8 +14,8 @@ internal class CpuClock : IDisposable {
 
     public CpuClock() {
         try {
-            using (var bo = new PerformanceCounter("Processor Information", "Processor Frequency", "_Total"))
-                BaseMHz = bo.NextValue();
+            using (var baseCounter = new PerformanceCounter("Processor Information", "Processor Frequency", "_Total"))
+                BaseMHz = baseCounter.NextValue();
             perf = new PerformanceCounter("Processor Information", "% Processor Performance", "_Total");
             perf.NextValue();                                  // 첫 값은 버린다
         } catch { Dispose(); }

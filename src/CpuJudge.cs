@@ -37,10 +37,10 @@ namespace PcCheck
                 return r;
             }
             // 종류별 총건수
-            int[] by = new int[5];
+            int[] perKind = new int[5];
             // errs is flattened as n logical CPUs × 5 operation kinds, at index i*5+k. It must
             // hold at least n*5 entries.
-            for (int i = 0; i < n; i++) for (int k = 0; k < 5; k++) by[k] += errs[i * 5 + k];
+            for (int i = 0; i < n; i++) for (int k = 0; k < 5; k++) perKind[k] += errs[i * 5 + k];
             Func<int[], string> describe = cnt => string.Join(", ", Enumerable.Range(0, 5).Where(k => cnt[k] > 0).Select(k => CpuWorkloads.Names[k] + " " + cnt[k] + "건"));
 
             // 물리 코어별 합산
@@ -64,13 +64,13 @@ namespace PcCheck
             Func<int, string> coreShort = c => coreOf != null ? "코어 " + c : "논리 CPU " + c;
             var parts = new List<string>();
             if (pinned) foreach (var kv in perCore) parts.Add(coreLabel(kv.Key) + ": " + describe(kv.Value));
-            else if (sum > 0) parts.Add(describe(by) + " (코어 고정이 안 돼 어느 코어인지 알 수 없음)");
+            else if (sum > 0) parts.Add(describe(perKind) + " (코어 고정이 안 돼 어느 코어인지 알 수 없음)");
 
             string why;
             // The first match wins. The cases are: every error in kind 4 (shared memory), every
             // error in phase 0 (one core at a time), every error in phase 2 (repeated load), then
             // a single failing core.
-            if (sum > 0 && by[4] == sum) why = "공유 메모리 연산만 틀림: RAM·메모리 컨트롤러 의심 — 메모리 테스트 권장";
+            if (sum > 0 && perKind[4] == sum) why = "공유 메모리 연산만 틀림: RAM·메모리 컨트롤러 의심 — 메모리 테스트 권장";
             else if (sum > 0 && phaseErr != null && phaseErr[0] == sum) why = "한 코어 최고 부스트에서만 틀림: 고클럭 전압 부족·CPU 열화(인텔 13·14세대 등) 의심 — BIOS 업데이트 후 재시험";
             else if (sum > 0 && phaseErr != null && phaseErr[2] == sum) why = "부하가 급변할 때만 틀림: 메인보드 전원부(VRM)·파워·전압 불안정 의심";
             else if (pinned && perCore.Count == 1) why = "한 코어에서만 틀림: 그 코어 불량(열화)·오버클럭·언더볼트 의심";
@@ -114,20 +114,20 @@ namespace PcCheck
             var fm = Regex.Match(identifier ?? "", @"Family (\d+) Model (\d+)");
             bool intel = (identifier ?? "").StartsWith("Intel", StringComparison.OrdinalIgnoreCase) || (cpuName ?? "").IndexOf("Intel", StringComparison.OrdinalIgnoreCase) >= 0;
             // The captured numbers are decimal, so "Model 183" matches 0xB7.
-            int fam = fm.Success ? int.Parse(fm.Groups[1].Value) : 0, mod = fm.Success ? int.Parse(fm.Groups[2].Value) : 0;
+            int fam = fm.Success ? int.Parse(fm.Groups[1].Value) : 0, model = fm.Success ? int.Parse(fm.Groups[2].Value) : 0;
             // 노트북 CPU(모델 번호 뒤 H·HX 접미)는 데스크톱용 기준을 적용하지 않음
             bool mobile = Regex.IsMatch(cpuName ?? "", @"\d{4,5}H[X]?\b", RegexOptions.IgnoreCase);
             // 모델명이 13·14세대인지
             bool gen1314 = Regex.IsMatch(cpuName ?? "", @"\b1[34]th Gen\b|\bi[3579]-1[34]\d{3}", RegexOptions.IgnoreCase);
             // 0x12E gives Warn and 0x12F or later gives Ok. Mobile H/HX parts skip this and fall
             // through to the Info case below.
-            if (intel && fam == 0x06 && mod == 0xB7 && !mobile)
+            if (intel && fam == 0x06 && model == 0xB7 && !mobile)
             {
                 return rev >= RaptorFix
                     ? new Row(g, "마이크로코드", hex + " — 인텔 13·14세대 열화 방지 업데이트 적용됨", St.Ok)
                     : new Row(g, "마이크로코드", hex + " — 인텔 13·14세대 열화 방지 업데이트(0x" + RaptorFix.ToString("X") + ") 이전: 메인보드 BIOS를 최신으로 업데이트하세요 (오래 쓰면 불안정해질 수 있음)", St.Warn);
             }
-            if (intel && fam == 0x06 && (mod == 0xB7 || mod == 0xBF) && gen1314)
+            if (intel && fam == 0x06 && (model == 0xB7 || model == 0xBF) && gen1314)
                 return new Row(g, "마이크로코드", hex + " — 13·14세대: BIOS를 최신으로 유지 권장 (이 모델은 기준 버전을 판정하지 않음)", St.Info);
             return new Row(g, "마이크로코드", hex, St.Info);
         }
@@ -356,40 +356,40 @@ namespace PcCheck
 
             // ---- 성능 유지율 ----
             // 클럭을 읽을 수 있으면 클럭으로, 없으면 정수 점수(앞뒤 5개 표본의 중앙값)로 초반과 후반을 비교한다.
-            List<double[]> cyc;
-            if (haveClock) cyc = withClock.Select(x => new[] { x.Sec, x.ClockMHz }).ToList();
+            List<double[]> series;
+            if (haveClock) series = withClock.Select(x => new[] { x.Sec, x.ClockMHz }).ToList();
             else
             {
-                cyc = new List<double[]>();
+                series = new List<double[]>();
                 for (int i = 0; i < run.Count; i++)
                 {
                     // This is a median over up to 5 scores, starting two samples before i. It is
                     // clipped at the start, so i=0 uses run[0..4]. It is never empty, because
                     // run[i] itself is always included.
                     var near = run.Skip(Math.Max(0, i - 2)).Take(5).Select(x => x.Score).OrderBy(v => v).ToList();
-                    cyc.Add(new[] { run[i].Sec, near[near.Count / 2] });
+                    series.Add(new[] { run[i].Sec, near[near.Count / 2] });
                 }
             }
             // Since run is already after Warmup, "early" covers roughly 3–10 s. If no samples fall
             // there it is NaN, retention stays NaN, and the performance row is skipped.
-            double early = Avg(cyc.Where(x => x[0] <= 10).Select(x => x[1]));
-            int tail = cyc.Count / 4;
+            double early = Avg(series.Where(x => x[0] <= 10).Select(x => x[1]));
+            int tail = series.Count / 4;
             // A late average needs at least 20 points and uses the last quarter. For example, 40
             // points give tail = 10.
-            double late = cyc.Count >= 20 ? Avg(cyc.Skip(cyc.Count - tail).Select(x => x[1])) : double.NaN;
+            double late = series.Count >= 20 ? Avg(series.Skip(series.Count - tail).Select(x => x[1])) : double.NaN;
             double retention = early > 0 && !double.IsNaN(late) ? late / early : double.NaN;
-            double lastDrop = 0, cyVar = 0;
+            double lastDrop = 0, tailCv = 0;
             // Both values need at least 40 points, so each quarter holds at least 10 samples.
-            // cyVar is the population standard deviation divided by the mean. For example, a mean
+            // tailCv is the population standard deviation divided by the mean. For example, a mean
             // of 4000 with a deviation of 500 gives 0.125, which counts as wavy (> 0.1).
-            if (cyc.Count >= 40)
+            if (series.Count >= 40)
             {
                 // 마지막 구간이 바로 앞 구간보다 얼마나 낮은지, 마지막 구간이 얼마나 출렁이는지
-                var cs = cyc.Skip(cyc.Count - tail).Select(x => x[1]).ToList();
-                double f = cyc.Skip(cyc.Count - 2 * tail).Take(tail).Average(x => x[1]);
-                double mean = cs.Average();
-                if (f > 0) lastDrop = 1.0 - mean / f;
-                if (mean > 0) cyVar = Math.Sqrt(cs.Sum(v => (v - mean) * (v - mean)) / cs.Count) / mean;
+                var lastQ = series.Skip(series.Count - tail).Select(x => x[1]).ToList();
+                double prevQ = series.Skip(series.Count - 2 * tail).Take(tail).Average(x => x[1]);
+                double mean = lastQ.Average();
+                if (prevQ > 0) lastDrop = 1.0 - mean / prevQ;
+                if (mean > 0) tailCv = Math.Sqrt(lastQ.Sum(v => (v - mean) * (v - mean)) / lastQ.Count) / mean;
             }
             if (overheatStop) flag(St.Bad, "온도가 한계(" + tjMax.ToString("0") + "°C)에 10초 넘게 머물러 테스트를 멈춤 — 쿨러 장착·서멀·팬 확인");
 
@@ -416,7 +416,7 @@ namespace PcCheck
             {
                 string desc = (haveClock ? "클럭 기준 · 초반 " + Ghz(early) + " → 후반 " + Ghz(late) : "정수 점수 기준(클럭 측정 불가) · 초반 " + early.ToString("N0") + " → 후반 " + late.ToString("N0"))
                     + " (유지율 " + (retention * 100).ToString("0") + "%)";
-                bool wavy = cyVar > 0.1;
+                bool wavy = tailCv > 0.1;
                 bool falling = lastDrop > 0.03;
                 var st = St.Ok;
                 // Warn if retention is below 75%, or below 90% when the tail is also wavy or still
@@ -459,7 +459,7 @@ namespace PcCheck
             }
             else
             {
-                bool clockHas = throttleC || (!double.IsNaN(retention) && retention < 0.9);
+                bool perfDropped = throttleC || (!double.IsNaN(retention) && retention < 0.9);
                 var withTemp = run.Where(x => !double.IsNaN(x.TempC)).ToList();
                 int tempTail = Math.Max(1, withTemp.Count / 4);
                 // StableTemp is set only with at least 20 temperature samples, and uses the last
@@ -482,7 +482,7 @@ namespace PcCheck
                     txt += " — 한계 온도에서 기본 클럭 아래로 떨어짐: 냉각 불량";
                     flag(St.Bad, "한계 온도(" + tjMax.ToString("0") + "°C)에서 클럭이 기본 아래로 떨어짐 — 냉각 불량");
                 }
-                else if (maxTemp >= tjMax - 5 && clockHas)
+                else if (maxTemp >= tjMax - 5 && perfDropped)
                 {
                     tst = St.Warn;
                     txt += " — 한계 근처에서 성능이 떨어짐: 쿨러·서멀 확인";

@@ -64,12 +64,12 @@ internal static class CpuTempSensor {
             dll = TestTools.Prepare(Lhm, null);
         } catch (Exception e) { return "LHM 받기 실패 — " + e.Message; }
         bool rebootNeeded;
-        string drv = EnsureDriverCore(delegate() {
+        string driverError = EnsureDriverCore(delegate() {
             say("CPU 부하 테스트 준비 중... (CPU 온도: PawnIO 드라이버 설치)");
         }, out rebootNeeded);
         // The device check still runs when an existing 2.0+ install was accepted, because a
         // registry entry alone does not prove the driver is loaded.
-        if (drv != null) return drv;
+        if (driverError != null) return driverError;
         if (!DriverReady()) return rebootNeeded
             ? "PawnIO 드라이버를 설치했지만 재부팅해야 동작함 — 재부팅 뒤 다시 테스트"
             : "PawnIO 드라이버가 동작하지 않음 — 설치돼 있으나 장치가 열리지 않음(재부팅 필요이거나 Windows가 드라이버를 막음)";
@@ -103,8 +103,8 @@ internal static class CpuTempSensor {
         if (v != null && v >= new Version(2, 0)) return null;   // 2.0 미만이면 다시 설치한다
         // 설치 전에 알린다
         installing();
-        string e = InstallPawnIo(out reboot);
-        if (e != null) return e;
+        string error = InstallPawnIo(out reboot);
+        if (error != null) return error;
         // Re-reads the registry after the installer, so a zero exit code without an uninstall
         // entry still counts as failure.
         if (PawnIoVersion() == null) return "PawnIO 드라이버 설치 확인 실패 — 설치가 끝났지만 등록 정보가 없음";
@@ -119,10 +119,10 @@ internal static class CpuTempSensor {
         if (!Environment.Is64BitOperatingSystem || !Checks.IsAdmin) return null;
         lock (gate) {
             try {
-                bool r;
-                string e = EnsureDriverCore(installing, out r);
+                bool rebootNeeded;
+                string error = EnsureDriverCore(installing, out rebootNeeded);
                 // A 3010 install still yields a message, even though the driver is installed.
-                return e ?? (r ? "PawnIO 드라이버를 설치했지만 재부팅해야 온도가 보일 수 있음" : null);
+                return error ?? (rebootNeeded ? "PawnIO 드라이버를 설치했지만 재부팅해야 온도가 보일 수 있음" : null);
             } catch (Exception e) { return "PawnIO 드라이버 설치 실패 — " + e.Message; }
         }
     }

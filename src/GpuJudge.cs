@@ -58,7 +58,7 @@ namespace PcCheck
             if (skip != null) return new Row(g, "  그래픽 메모리 (VRAM)", "시험 안 함 — " + skip, St.Info);
             if (passes == 0)  return new Row(g, "  그래픽 메모리 (VRAM)", "시험 전에 멈춤", St.Info);
             // Each texture is one 64 MB block. For example, 40 textures claim 2560 MB.
-            long claimed = (long)textures * 64;
+            long claimed = (long)textures * GlStress.TexMB;
             // 그래픽 메모리 사용 증가를 알 수 있으면 그만큼만 실제로 올라간 것으로 본다.
             long inc = usedBefore >= 0 && usedAfter >= 0 ? Math.Max(0, usedAfter - usedBefore) : -1;
             // If the usage increase is known, only that much counts as verified, capped at the
@@ -289,18 +289,18 @@ namespace PcCheck
             if (main.Count >= 40)
             {
                 var lastQ = main.Skip(main.Count - q).Select(x => x.Fps).ToList();
-                double early2 = main.Skip(main.Count - 2*q).Take(q).Average(x => x.Fps);
+                double prevQ = main.Skip(main.Count - 2*q).Take(q).Average(x => x.Fps);
                 double mean = lastQ.Average();
-                if (early2 > 0) fall = 1.0 - mean / early2;                 // 끝까지 떨어지는 경향
+                if (prevQ > 0) fall = 1.0 - mean / prevQ;                 // 끝까지 떨어지는 경향
                 if (mean > 0) cv = Math.Sqrt(lastQ.Sum(v => (v - mean) * (v - mean)) / lastQ.Count) / mean;
             }
 
             // 제한 사유 — 표본이 있어야만 판정한다.
-            var tk = main.Where(x => x.Throttle >= 0).ToList();
-            int thrThermal = tk.Count(x => (x.Throttle & (GpuJudge.SwThermal | GpuJudge.HwThermal)) != 0);
-            int thrHw      = tk.Count(x => (x.Throttle & (GpuJudge.HwSlowdown | GpuJudge.HwPowerBrake)) != 0);
-            int thrPower   = tk.Count(x => (x.Throttle & GpuJudge.SwPowerCap) != 0);
-            bool throttleKnown = tk.Count > 0;
+            var withThrottle = main.Where(x => x.Throttle >= 0).ToList();
+            int thrThermal = withThrottle.Count(x => (x.Throttle & (GpuJudge.SwThermal | GpuJudge.HwThermal)) != 0);
+            int thrHw      = withThrottle.Count(x => (x.Throttle & (GpuJudge.HwSlowdown | GpuJudge.HwPowerBrake)) != 0);
+            int thrPower   = withThrottle.Count(x => (x.Throttle & GpuJudge.SwPowerCap) != 0);
+            bool throttleKnown = withThrottle.Count > 0;
             // Thermal throttling counts only from 5 flagged seconds upward. Fewer seconds are
             // treated as noise.
             bool thermalThrottle = throttleKnown && thrThermal >= 5;
@@ -315,13 +315,13 @@ namespace PcCheck
                 string txt = "초반 " + early.ToString("0.0") + " → 후반 " + late.ToString("0.0") + " FPS (유지율 " + (keep * 100).ToString("0") + "%)";
                 var st = St.Ok;
                 bool jittery = cv > 0.10;                                           // 오르내림
-                bool steady  = fall > 0.03;                                         // 고른 하락
+                bool falling = fall > 0.03;                                          // 고른 하락
                 // 유지율 75% 미만, 또는 90% 미만이면서 출렁이거나 계속 떨어지면 주의.
-                if (keep < 0.75 || (keep < 0.9 && (jittery || steady)))
+                if (keep < 0.75 || (keep < 0.9 && (jittery || falling)))
                 {
                     st = St.Warn;
                     string why = jittery ? "FPS가 출렁이며 떨어짐 — 발열·전력으로 클럭이 오르내리는 것으로 보임"
-                               : steady  ? "끝까지 FPS가 계속 떨어짐 — 발열 의심"
+                               : falling ? "끝까지 FPS가 계속 떨어짐 — 발열 의심"
                                : "FPS가 크게 떨어진 뒤 유지 — 발열 또는 강한 전력 제한";
                     txt += " — " + why + ". 쿨러·팬·서멀·먼지 확인";
                     addIssue(St.Warn, why);
@@ -330,24 +330,24 @@ namespace PcCheck
                 else txt += " — 정상";
                 o.Rows.Add(new Row(g, "  성능 유지", txt, st));
             }
-            var wc = main.Where(x => !double.IsNaN(x.ClockMHz) && x.ClockMHz > 0).ToList();
-            if (wc.Count > 0)
+            var withClock = main.Where(x => !double.IsNaN(x.ClockMHz) && x.ClockMHz > 0).ToList();
+            if (withClock.Count > 0)
             {
-                double e2 = Avg(wc.Where(x => x.Sec <= 10).Select(x => x.ClockMHz));
+                double earlyClock = Avg(withClock.Where(x => x.Sec <= 10).Select(x => x.ClockMHz));
                 // Math.Max keeps at least one sample when there are fewer than 4 clock readings.
-                // e2 is NaN when there are no clock readings in the first 10 seconds, and its text
-                // is then omitted.
-                double l2 = Avg(wc.Skip(wc.Count - Math.Max(1, wc.Count / 4)).Select(x => x.ClockMHz));
-                o.Rows.Add(new Row(g, "  코어 클럭 (부하 중)", (double.IsNaN(e2) ? "" : "초반 " + e2.ToString("N0") + " → ") +
-                           "후반 " + l2.ToString("N0") + " MHz · 최저 " + wc.Min(x => x.ClockMHz).ToString("N0") +
+                // earlyClock is NaN when there are no clock readings in the first 10 seconds, and its
+                // text is then omitted.
+                double lateClock = Avg(withClock.Skip(withClock.Count - Math.Max(1, withClock.Count / 4)).Select(x => x.ClockMHz));
+                o.Rows.Add(new Row(g, "  코어 클럭 (부하 중)", (double.IsNaN(earlyClock) ? "" : "초반 " + earlyClock.ToString("N0") + " → ") +
+                           "후반 " + lateClock.ToString("N0") + " MHz · 최저 " + withClock.Min(x => x.ClockMHz).ToString("N0") +
                            (clockMax > 0 ? " (최대 " + clockMax.ToString("N0") + ")" : ""), St.Info));
             }
             // 제한 사유 비트: 하드웨어 감속 2초 이상 또는 발열 제한 5초 이상이면 주의.
             // 전력 한도만 걸린 건 정상 동작.
-            if (tk.Count > 0)
+            if (withThrottle.Count > 0)
             {
                 var parts = new List<string> { "발열 " + thrThermal + "초", "하드웨어 감속 " + thrHw + "초", "전력 한도 " + thrPower + "초" };
-                string txt = string.Join(" · ", parts) + " (측정 " + tk.Count + "초)";
+                string txt = string.Join(" · ", parts) + " (측정 " + withThrottle.Count + "초)";
                 var st = St.Ok;
                 // Hardware slowdown is checked before thermal throttling, so a row reports only
                 // the more serious cause.

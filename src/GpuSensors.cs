@@ -172,12 +172,12 @@ namespace PcCheck
                     // surplus cards are left untouched.
                     for (int i = 0; i < bm.Count && i < list.Count; i++) list[i].Bar1MB = long.Parse(bm[i].Groups[1].Value);
 
-                    string[] hostGenC = RunTool(smi, "--query-gpu=pcie.link.gen.hostmax --format=csv,noheader,nounits", 5000).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] hostGenLines = RunTool(smi, "--query-gpu=pcie.link.gen.hostmax --format=csv,noheader,nounits", 5000).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     // The host generation is applied only when there is exactly one line per card,
                     // so line i belongs to list[i].
-                    if (hostGenC.Length == list.Count)
+                    if (hostGenLines.Length == list.Count)
                     {
-                        for (int i = 0; i < list.Count; i++) list[i].PcieGenHostMax = I(hostGenC[i]);
+                        for (int i = 0; i < list.Count; i++) list[i].PcieGenHostMax = I(hostGenLines[i]);
                     }
                 }
             }
@@ -222,7 +222,7 @@ namespace PcCheck
                     // The second call fills the buffer. On failure the finally block below still
                     // frees all three allocations.
                     if (D3DKMTEnumAdapters2(ref enm) != 0) return list;
-                    for (int i = 0; i < (long) enm.NumAdapters; i++)
+                    for (int i = 0; i < enm.NumAdapters; i++)
                     {
                         // Entries are laid out contiguously, so entry i starts at i * aiSize
                         // bytes.
@@ -230,7 +230,7 @@ namespace PcCheck
                         try
                         {
                             // Navn fra adapterens registreringsinfo
-                            var q1 = new QueryAdapterInfo { hAdapter = ai.hAdapter, Type = KMTQAITYPE_ADAPTERREGISTRYINFO, pPrivateDriverData = regBuf, PrivateDriverDataSize = (uint) RegistryInfoSize };
+                            var q1 = new QueryAdapterInfo { hAdapter = ai.hAdapter, Type = KMTQAITYPE_ADAPTERREGISTRYINFO, pPrivateDriverData = regBuf, PrivateDriverDataSize = RegistryInfoSize };
                             // continue still runs the finally block, so the adapter handle is
                             // closed even when the name query fails.
                             if (D3DKMTQueryAdapterInfo(ref q1) != 0) continue;
@@ -243,18 +243,18 @@ namespace PcCheck
                             for (int j = 0; j < PerfDataSize; j++) Marshal.WriteByte(perfBuf, j, 0);
                             var q2 = new QueryAdapterInfo {
                                 hAdapter = ai.hAdapter, Type = KMTQAITYPE_ADAPTERPERFDATA,
-                                pPrivateDriverData = perfBuf, PrivateDriverDataSize = (uint) PerfDataSize
+                                pPrivateDriverData = perfBuf, PrivateDriverDataSize = PerfDataSize
                             };
                             var s = new Snapshot { Name = name, Source = "Windows" };
                             if (D3DKMTQueryAdapterInfo(ref q2) == 0)
                             {
-                                long clocking = Marshal.ReadInt64(perfBuf, 16);
+                                long memClock = Marshal.ReadInt64(perfBuf, 16);
                                 int  fan     = Marshal.ReadInt32(perfBuf, 48);
                                 int  power   = Marshal.ReadInt32(perfBuf, 52);
                                 int  temp    = Marshal.ReadInt32(perfBuf, 56);
 
                                 // The value is divided down to MHz, so 7000000000 becomes 7000.
-                                if (clocking > 0) s.MemClockMaxMHz = clocking / 1000000;
+                                if (memClock > 0) s.MemClockMaxMHz = memClock / 1000000;
                                 // The value is in tenths, so 652 becomes 65.2 °C. The same scaling
                                 // applies to power: 875 becomes 87.5 %.
                                 if (temp > 0)     s.TempC     = temp / 10.0;
