@@ -6,9 +6,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Process = System.Diagnostics.Process;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using Thread = System.Threading.Thread;
 
 namespace PcCheck
 {
@@ -80,10 +77,10 @@ namespace PcCheck
             bool tray = Tray, keep = KeepAlive;
             foreach (string tok in args.Split(';', ','))
             {
-                int e = tok.IndexOf('=');
-                if (e <= 0) continue;
-                string key = tok.Substring(0, e).Trim().ToLowerInvariant();
-                string val = tok.Substring(e + 1).Trim();
+                int eq = tok.IndexOf('=');
+                if (eq <= 0) continue;
+                string key = tok.Substring(0, eq).Trim().ToLowerInvariant();
+                string val = tok.Substring(eq + 1).Trim();
                 if (key == "tray") tray = val == "1"; else if (key == "keepalive") keep = val == "1";
             }
             string msg = Set(tray, keep);
@@ -104,12 +101,12 @@ namespace PcCheck
                 {
                     // Both pipes are drained asynchronously before waiting, so a child that fills
                     // stdout or stderr cannot block until the 20-second timeout.
-                    var o = p.StandardOutput.ReadToEndAsync(); var e = p.StandardError.ReadToEndAsync();
+                    var stdout = p.StandardOutput.ReadToEndAsync(); var stderr = p.StandardError.ReadToEndAsync();
                     // On timeout, exit stays -1, so callers treat it as failure; for TaskExists
                     // that means the task counts as absent.
                     if (!p.WaitForExit(20000)) { try { p.Kill(); } catch { } return "시간 초과"; }
                     exit = p.ExitCode;
-                    return (o.Result + " " + e.Result).Trim();
+                    return (stdout.Result + " " + stderr.Result).Trim();
                 }
             }
             catch (Exception ex) { return ex.Message; }
@@ -140,15 +137,15 @@ namespace PcCheck
                 string workdir = Checks.IsWindowsPE ? Path.GetTempPath() : Secure.AdminDir("work");
                 // A GUID name keeps concurrent creations from sharing a file, and the finally
                 // block deletes it.
-                string xml_file = Path.Combine(workdir, "pccheck-autorun-" + Guid.NewGuid().ToString("N") + ".xml");
+                string xmlFile = Path.Combine(workdir, "pccheck-autorun-" + Guid.NewGuid().ToString("N") + ".xml");
                 try
                 {
-                    File.WriteAllText(xml_file, xml, Encoding.Unicode); // schtasks 는 UTF-16 XML 을 기대
-                    string o = Schtasks("/create /tn " + TaskName + " /xml \"" + xml_file + "\" /f", out int r);
+                    File.WriteAllText(xmlFile, xml, Encoding.Unicode); // schtasks 는 UTF-16 XML 을 기대
+                    string o = Schtasks("/create /tn " + TaskName + " /xml \"" + xmlFile + "\" /f", out int r);
                     if (r != 0) return "실패: 예약 작업 만들기 — " + o;
                 }
                 catch (Exception ex2) { return "실패: 예약 작업 만들기 — " + ex2.Message; }
-                finally { try { File.Delete(xml_file); } catch { } }
+                finally { try { File.Delete(xmlFile); } catch { } }
                 return null;
             }
             catch (Exception ex) { return "실패: Program Files 에 설치 — " + ex.Message; }
@@ -202,20 +199,20 @@ namespace PcCheck
         // Task XML (작업 스케줄러 XML 형식)
         public static string BuildXml(string user, string exe, bool keepAlive)
         {
-            Func<string, string> xml = System.Security.SecurityElement.Escape;
+            Func<string, string> escape = System.Security.SecurityElement.Escape;
             var sb = new StringBuilder();
             sb.Append("<?xml version=\"1.0\" encoding=\"UTF-16\"?>\r\n<Task version=\"1.2\" xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\">\r\n");
             sb.Append("<RegistrationInfo><Description>PCCheck 트레이 모드·자동 재실행 (PCCheck.exe 가 관리)</Description></RegistrationInfo>\r\n<Triggers>\r\n");
-            sb.Append("<LogonTrigger><Enabled>true</Enabled><UserId>" + xml(user) + "</UserId><Delay>PT10S</Delay></LogonTrigger>\r\n");
+            sb.Append("<LogonTrigger><Enabled>true</Enabled><UserId>" + escape(user) + "</UserId><Delay>PT10S</Delay></LogonTrigger>\r\n");
             if (keepAlive)
                 sb.Append("<TimeTrigger><Repetition><Interval>PT1M</Interval><StopAtDurationEnd>false</StopAtDurationEnd></Repetition><StartBoundary>" + DateTime.Now.AddMinutes(1).ToString("yyyy-MM-dd'T'HH:mm:ss") + "</StartBoundary><Enabled>true</Enabled></TimeTrigger>\r\n");
             // InteractiveToken runs only inside this user's logon session. HighestAvailable gives
             // an elevated token when the user is an administrator.
-            sb.Append("</Triggers>\r\n<Principals><Principal id=\"Author\"><UserId>" + xml(user) + "</UserId><LogonType>InteractiveToken</LogonType><RunLevel>HighestAvailable</RunLevel></Principal></Principals>\r\n");
+            sb.Append("</Triggers>\r\n<Principals><Principal id=\"Author\"><UserId>" + escape(user) + "</UserId><LogonType>InteractiveToken</LogonType><RunLevel>HighestAvailable</RunLevel></Principal></Principals>\r\n");
             // IgnoreNew drops overlapping triggers, and PT0S removes the run-time limit so the
             // long-running tray process is never stopped by the scheduler.
             sb.Append("<Settings><MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy><DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries><StopIfGoingOnBatteries>false</StopIfGoingOnBatteries><AllowHardTerminate>true</AllowHardTerminate><StartWhenAvailable>true</StartWhenAvailable><IdleSettings><StopOnIdleEnd>false</StopOnIdleEnd><RestartOnIdle>false</RestartOnIdle></IdleSettings><AllowStartOnDemand>true</AllowStartOnDemand><Enabled>true</Enabled><Hidden>false</Hidden><ExecutionTimeLimit>PT0S</ExecutionTimeLimit><Priority>7</Priority></Settings>\r\n");
-            sb.Append("<Actions Context=\"Author\"><Exec><Command>" + xml(exe) + "</Command><Arguments>/autostart</Arguments><WorkingDirectory>" + xml(Path.GetDirectoryName(exe)) + "</WorkingDirectory></Exec></Actions>\r\n</Task>\r\n");
+            sb.Append("<Actions Context=\"Author\"><Exec><Command>" + escape(exe) + "</Command><Arguments>/autostart</Arguments><WorkingDirectory>" + escape(Path.GetDirectoryName(exe)) + "</WorkingDirectory></Exec></Actions>\r\n</Task>\r\n");
             return sb.ToString();
         }
 

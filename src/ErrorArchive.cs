@@ -130,18 +130,18 @@ namespace PcCheck
             {
                 var it = new Item { Name = r.Name };
                 // 보관된 evtx 파일
-                var kv = dirs.Select(d2 => new KeyValuePair<string, PathType>(Path.Combine(d2, r.Log + ".evtx"), PathType.FilePath))
+                var sources = dirs.Select(dir => new KeyValuePair<string, PathType>(Path.Combine(dir, r.Log + ".evtx"), PathType.FilePath))
                     .Where(k => File.Exists(k.Key)).ToList();
                 // live 이면 현재 로그도 같이 읽는다.
-                if (live) kv.Add(new KeyValuePair<string, PathType>(r.Log, PathType.LogName));
+                if (live) sources.Add(new KeyValuePair<string, PathType>(r.Log, PathType.LogName));
 
-                foreach (KeyValuePair<string, PathType> kv2 in kv)
+                foreach (KeyValuePair<string, PathType> source in sources)
                 {
                     try
                     {
                         // The filter is ANDed inside System[...], so every Rule.Filter must be a
                         // valid predicate in that position.
-                        var q = new EventLogQuery(kv2.Key, kv2.Value, "*[System[" + r.Filter + " and " + range + "]]");
+                        var q = new EventLogQuery(source.Key, source.Value, "*[System[" + r.Filter + " and " + range + "]]");
                         using (var rd = new EventLogReader(q))
                         {
                             EventRecord e;
@@ -169,13 +169,13 @@ namespace PcCheck
                     {
                         // For a file the label is "archive folder\Log.evtx". For a live log it is
                         // the log name.
-                        string t = kv2.Value == PathType.FilePath
-                            ? Path.GetFileName(Path.GetDirectoryName(kv2.Key)) + "\\" + Path.GetFileName(kv2.Key)
-                            : kv2.Key + " 로그";
-                        string msg2 = t + ": " + ex.Message;
+                        string label = source.Value == PathType.FilePath
+                            ? Path.GetFileName(Path.GetDirectoryName(source.Key)) + "\\" + Path.GetFileName(source.Key)
+                            : source.Key + " 로그";
+                        string msg = label + ": " + ex.Message;
                         // Seven rules read the same System file, so one broken file would
                         // otherwise repeat the same message seven times.
-                        if (!errs.Contains(msg2)) errs.Add(msg2);
+                        if (!errs.Contains(msg)) errs.Add(msg);
                     }
                 }
                 // The item is added even when every source failed. Items therefore always holds
@@ -347,10 +347,10 @@ namespace PcCheck
                 if (keys.Count > 0) sb.AppendLine();
                 foreach (string k in keys)
                 {
-                    int b2 = ib.ByKey.ContainsKey(k) ? ib.ByKey[k] : 0, a2 = ia.ByKey.ContainsKey(k) ? ia.ByKey[k] : 0;
+                    int countBefore = ib.ByKey.ContainsKey(k) ? ib.ByKey[k] : 0, countAfter = ia.ByKey.ContainsKey(k) ? ia.ByKey[k] : 0;
                     // Keys found only before the clear get no tag.
-                    string tag = a2 > 0 && b2 > 0 ? "  ← 재발" : a2 > 0 ? "  ← 새로 생김" : "";
-                    sb.AppendLine("■ " + k + ": " + b2 + "건 → " + a2 + "건" + tag);
+                    string tag = countAfter > 0 && countBefore > 0 ? "  ← 재발" : countAfter > 0 ? "  ← 새로 생김" : "";
+                    sb.AppendLine("■ " + k + ": " + countBefore + "건 → " + countAfter + "건" + tag);
                 }
                 d.Detail = sb.ToString();
                 result.Add(d);

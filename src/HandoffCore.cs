@@ -174,7 +174,7 @@ namespace PcCheck
             string guid = Guid.NewGuid().ToString("N");
             EventWaitHandle started = null, ready = null;
             IStartedProcess child = null;
-            bool firewallOff = false;   // true once standby was entered — undone by LeaveStandby
+            bool inStandby = false;   // true once standby was entered — undone by LeaveStandby
 
             string fail = null;
             try
@@ -197,7 +197,7 @@ namespace PcCheck
                 {
                     // Set before EnterStandby, so standby is left even if EnterStandby itself
                     // throws.
-                    firewallOff = true;
+                    inStandby = true;
                     ops.EnterStandby();
                     fail = Wait(ready, child, ops.ReadyMs, ops.SliceMs, stop, "FAIL NOTREADY");
                 }
@@ -234,7 +234,7 @@ namespace PcCheck
             if (ir.Lock != null) ir.Lock.Dispose();
             // Standby is left last, once the child is gone and the bytes are back. Errors are
             // ignored so the failure text is still returned.
-            if (firewallOff) { try { ops.LeaveStandby(); } catch (Exception) { } }
+            if (inStandby) { try { ops.LeaveStandby(); } catch (Exception) { } }
             return "UPDATE " + fail + "\n새 판으로 넘기지 못해 원래 판으로 계속합니다." + rb;
         }
 

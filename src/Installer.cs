@@ -143,9 +143,9 @@ internal static class Installer {
                     using (var filestream = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
                         var buffer = new byte[65536];
-                        int r;
+                        int read;
                         while (true) {
-                            try { r = stream.Read(buffer, 0, buffer.Length); }
+                            try { read = stream.Read(buffer, 0, buffer.Length); }
                             catch (Exception ex) {
                                 if (aborted || IsTimeout(ex)) throw new Fail("FAIL TIMEOUT");
                                 // A read error before the declared length is reported as a short
@@ -153,11 +153,11 @@ internal static class Installer {
                                 if (contentLength >= 0 && written < contentLength) throw new Fail("FAIL LENGTH");
                                 throw new Fail("FAIL NETWORK");
                             }
-                            if (r <= 0) break;
-                            written += r;
+                            if (read <= 0) break;
+                            written += read;
                             if (written > MaxBytes) throw new Fail("FAIL TOOBIG");
-                            filestream.Write(buffer, 0, r);
-                            sha256.TransformBlock(buffer, 0, r, null, 0);
+                            filestream.Write(buffer, 0, read);
+                            sha256.TransformBlock(buffer, 0, read, null, 0);
                         }
                     }
                     sha256.TransformFinalBlock(new byte[0], 0, 0);
@@ -195,15 +195,15 @@ internal static class Installer {
     /// <summary>64바이트 헤더 + e_lfanew + "PE\0\0" 서명.</summary>
     static bool IsPe(string path) {
         using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) {
-            var h = new byte[64];
-            if (fs.Read(h, 0, 64) != 64 || h[0] != 0x4D || h[1] != 0x5A) return false;
+            var header = new byte[64];
+            if (fs.Read(header, 0, 64) != 64 || header[0] != 0x4D || header[1] != 0x5A) return false;
             // e_lfanew sits at offset 60. It must point past the 64-byte header and leave 4 bytes
             // for the signature.
-            int e = BitConverter.ToInt32(h, 60);
-            if (e < 64 || e > fs.Length - 4) return false;
-            fs.Position = e;
-            var s = new byte[4];
-            return fs.Read(s, 0, 4) == 4 && s[0] == 0x50 && s[1] == 0x45 && s[2] == 0 && s[3] == 0;
+            int peOffset = BitConverter.ToInt32(header, 60);
+            if (peOffset < 64 || peOffset > fs.Length - 4) return false;
+            fs.Position = peOffset;
+            var signature = new byte[4];
+            return fs.Read(signature, 0, 4) == 4 && signature[0] == 0x50 && signature[1] == 0x45 && signature[2] == 0 && signature[3] == 0;
         }
     }
 
@@ -274,10 +274,10 @@ internal static class Installer {
             // 4-character ".old" are cut off, so "PCCheck.exe.638000000000000000.old" gives
             // "638000000000000000". Names that don't fit get key 0, sort last, and are deleted
             // unless they are the only one.
-            string nm = Path.GetFileName(f), mid = nm.Length > 16 ? nm.Substring(12, nm.Length - 16) : "";
-            long t;
-            if (!nm.StartsWith("PCCheck.exe.", StringComparison.OrdinalIgnoreCase) || !long.TryParse(mid, NumberStyles.None, CultureInfo.InvariantCulture, out t)) t = 0;
-            olds.Add(new KeyValuePair<long, string>(t, f));
+            string name = Path.GetFileName(f), ticksText = name.Length > 16 ? name.Substring(12, name.Length - 16) : "";
+            long ticks;
+            if (!name.StartsWith("PCCheck.exe.", StringComparison.OrdinalIgnoreCase) || !long.TryParse(ticksText, NumberStyles.None, CultureInfo.InvariantCulture, out ticks)) ticks = 0;
+            olds.Add(new KeyValuePair<long, string>(ticks, f));
         }
         // 잠겨 있거나 보호된 파일이 있으면 예외가 난다 — 파일마다 따로 지운다.
         foreach (var o in olds.OrderByDescending(x => x.Key).Skip(1)) {
@@ -290,8 +290,8 @@ internal static class Installer {
 
     /// <summary>최종 경로로 같은 파일인지 비교한다. 어느 쪽이든 열 수 없으면 false.</summary>
     internal static bool SamePath(string a, string b) {
-        string A = FinalPath(a), B = FinalPath(b);
-        return A != null && B != null && string.Equals(A, B, StringComparison.OrdinalIgnoreCase);
+        string finalA = FinalPath(a), finalB = FinalPath(b);
+        return finalA != null && finalB != null && string.Equals(finalA, finalB, StringComparison.OrdinalIgnoreCase);
     }
     /// <summary>핸들로 연 파일의 최종 경로. 열 수 없으면 null.</summary>
     static string FinalPath(string path) {

@@ -224,7 +224,7 @@ namespace PcCheck
                 }
                 FileInfo fi = new FileInfo(tmp);
                 // A file under 10000 bytes is rejected before the header and hash checks.
-                if (fi.Length < 10000) throw new Exception("다운로드 크기 이상");
+                if (fi.Length < Installer.MinBytes) throw new Exception("다운로드 크기 이상");
                 using (FileStream fs = File.OpenRead(tmp))
                 {
                     // The first two bytes must be the "MZ" signature of a Windows executable.
@@ -236,10 +236,10 @@ namespace PcCheck
                 // CleanupOld deletes the .old later.
                 File.Move(exe, old);
                 File.Move(tmp, exe);
-                List<string> na = new List<string>(args ?? new string[0]);
+                List<string> newArgs = new List<string>(args ?? new string[0]);
                 // /updated is added at most once, even when it is already among args.
-                if (!na.Contains("/updated")) na.Add("/updated");
-                Process.Start(new ProcessStartInfo { FileName = exe, Arguments = string.Join(" ", na.ConvertAll(Program.QuoteArg).ToArray()), UseShellExecute = !Checks.IsAdmin });
+                if (!newArgs.Contains("/updated")) newArgs.Add("/updated");
+                Process.Start(new ProcessStartInfo { FileName = exe, Arguments = string.Join(" ", newArgs.ConvertAll(Program.QuoteArg).ToArray()), UseShellExecute = !Checks.IsAdmin });
                 return true;
             }
             catch
@@ -293,7 +293,7 @@ namespace PcCheck
                     wc.DownloadFile(ExeUrl + "?t=" + DateTime.UtcNow.Ticks, tmp);
                 }
                 FileInfo fi = new FileInfo(tmp);
-                if (fi.Length < 10000) throw new Exception("다운로드 크기 이상");
+                if (fi.Length < Installer.MinBytes) throw new Exception("다운로드 크기 이상");
                 using (FileStream fs = File.OpenRead(tmp))
                     if (fs.ReadByte() != 0x4D || fs.ReadByte() != 0x5A) throw new Exception("실행파일 아님");
                 // These are the same checks and swap order as CheckAndUpdate, without a splash or
