@@ -105,20 +105,20 @@ namespace PcCheck
             // 1) scheduled tasks: 0 = deleted, 1 = not there, anything else is reported
             foreach (string t in Tasks)
             {
-                int code2;
+                int deleteCode;
                 // A throwing delete becomes -1, which is reported below.
-                try { code2 = env.DeleteTask(t); }
-                catch (Exception) { code2 = -1; }
-                if (code2 == 0) removed.Add("예약 작업 " + t);
-                else if (code2 != 1) skipped.Add("예약 작업 " + t + " 지우기 실패(" + code2 + ")");
+                try { deleteCode = env.DeleteTask(t); }
+                catch (Exception) { deleteCode = -1; }
+                if (deleteCode == 0) removed.Add("예약 작업 " + t);
+                else if (deleteCode != 1) skipped.Add("예약 작업 " + t + " 지우기 실패(" + deleteCode + ")");
             }
 
             // 2) every other PCC process
             int killed = 0;
             // A null list means no processes. Kill failures are not reported.
-            foreach (var pe in env.ListPcc() ?? new List<KeyValuePair<int, string>>())
+            foreach (var proc in env.ListPcc() ?? new List<KeyValuePair<int, string>>())
             {
-                if (pe.Key != env.SelfPid && env.Kill(pe.Key)) killed++;
+                if (proc.Key != env.SelfPid && env.Kill(proc.Key)) killed++;
             }
             if (killed > 0) removed.Add("다른 PCC 프로세스 " + killed + "개 종료");
 

@@ -76,17 +76,17 @@ namespace PcCheck
             // "C:" becomes "C" to compare with the single-character DriveLetter.
             string sys = (Environment.GetEnvironmentVariable("SystemDrive") ?? "C:").TrimEnd(':', '\\');
             var scope = new ManagementScope(@"\\.\root\Microsoft\Windows\Storage");
-            long num = -1;
+            long diskNumber = -1;
             using (var parts = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT DiskNumber, DriveLetter FROM MSFT_Partition")))
                 foreach (ManagementObject o in parts.Get()) using (o)
                 {
                     var dl = o["DriveLetter"];
                     if (dl != null && Convert.ToChar(dl).ToString().Equals(sys, StringComparison.OrdinalIgnoreCase))
-                        num = Convert.ToInt64(o["DiskNumber"]);
+                        diskNumber = Convert.ToInt64(o["DiskNumber"]);
                 }
             // No partition carries the system drive letter, so the disk is not diskless.
-            if (num < 0) return false;
-            using (var disks = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT BusType, FriendlyName, Model FROM MSFT_Disk WHERE Number=" + num)))
+            if (diskNumber < 0) return false;
+            using (var disks = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT BusType, FriendlyName, Model FROM MSFT_Disk WHERE Number=" + diskNumber)))
                 foreach (ManagementObject o in disks.Get()) using (o)
                 {
                     long bus = o["BusType"] == null ? 0 : Convert.ToInt64(o["BusType"]);

@@ -87,11 +87,11 @@ namespace PcCheck
                     try
                     {
                         using (var root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view))
-                        using (var unin = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+                        using (var uninstallKey = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
                         {
-                            if (unin == null) continue;
-                            foreach (var sn in unin.GetSubKeyNames())
-                                using (var k = unin.OpenSubKey(sn))
+                            if (uninstallKey == null) continue;
+                            foreach (var subKeyName in uninstallKey.GetSubKeyNames())
+                                using (var k = uninstallKey.OpenSubKey(subKeyName))
                                 {
                                     var disp = k == null ? null : k.GetValue("DisplayName") as string;
                                     // An entry counts only if its DisplayName contains both words,
@@ -267,15 +267,15 @@ namespace PcCheck
             {
                 // If the server ignores the Range and answers 200, start drops to 0 and
                 // File.Create overwrites the .part.
-                bool cont = start > 0 && res.StatusCode == HttpStatusCode.PartialContent;
-                if (!cont) start = 0;
+                bool resuming = start > 0 && res.StatusCode == HttpStatusCode.PartialContent;
+                if (!resuming) start = 0;
                 // With no Content-Length, total is -1. If a Size is registered, that source is
                 // then rejected by the check below.
                 long total = res.ContentLength < 0 ? -1 : start + res.ContentLength;
                 if (expected > 0 && total != expected)   // 출처가 잘렸거나 바뀜
                     throw new InvalidDataException("파일 크기가 다름(" + total + "B, PCC 등록 " + expected + "B)");
                 using (var rs = res.GetResponseStream())
-                using (var fs = cont ? new FileStream(path, FileMode.Append, FileAccess.Write) : File.Create(path))
+                using (var fs = resuming ? new FileStream(path, FileMode.Append, FileAccess.Write) : File.Create(path))
                 {
                     long got = start, lastReport = start;
                     var buf = new byte[81920]; int n;
@@ -358,8 +358,8 @@ namespace PcCheck
             // The trailing backslash keeps a sibling like "tools\abc2" from passing the prefix
             // test for "tools\abc".
             string full = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
-            using (var exStream = new FileStream(zip, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (var arc = new System.IO.Compression.ZipArchive(exStream, System.IO.Compression.ZipArchiveMode.Read))
+            using (var zipStream = new FileStream(zip, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var arc = new System.IO.Compression.ZipArchive(zipStream, System.IO.Compression.ZipArchiveMode.Read))
                     foreach (var e in arc.Entries)
                     {
                         string name = e.FullName.Replace('/', '\\');
@@ -455,12 +455,12 @@ namespace PcCheck
                 if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return;
                 foreach (var file in Directory.GetFiles(dir))
                 {
-                    string fname = Path.GetFileName(file), name = fname;
+                    string name = Path.GetFileName(file);
                     if (name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
                     // Only folder items get FilePath. Delete and TargetPath use it to tell files
                     // from registry values.
                     result.Add(new Item { Name = name, Command = file, Where = where, Hive = hive,
-                        FilePath = file, ApprovedKey = "StartupFolder", Enabled = IsEnabled(hive, "StartupFolder", fname) });
+                        FilePath = file, ApprovedKey = "StartupFolder", Enabled = IsEnabled(hive, "StartupFolder", name) });
                 }
             }
             catch { }

@@ -80,9 +80,9 @@ namespace PcCheck
             if (part == null || accessPath == null) return;
             try
             {
-                ManagementBaseObject i = part.GetMethodParameters("RemoveAccessPath");
-                i["AccessPath"] = accessPath;
-                part.InvokeMethod("RemoveAccessPath", i, null);
+                ManagementBaseObject inParams = part.GetMethodParameters("RemoveAccessPath");
+                inParams["AccessPath"] = accessPath;
+                part.InvokeMethod("RemoveAccessPath", inParams, null);
             }
             catch { }
             accessPath = null; part = null;
@@ -140,18 +140,18 @@ namespace PcCheck
                 try
                 {
                     var candidates=new List<Candidate>();
-                    bool hostileAdapter=false;
+                    bool adapterFailed=false;
                     foreach(NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
                     {
                         try
                         {
                             candidates.Add(new Candidate{Name=nic.Name,Description=nic.Description,Type=nic.NetworkInterfaceType,Status=nic.OperationalStatus,Address=nic.GetPhysicalAddress().GetAddressBytes()});
                         }
-                        catch { hostileAdapter=true; }
+                        catch { adapterFailed=true; }
                     }
                     // If any adapter throws, the whole snapshot is left with Success false, so
                     // Json writes nothing rather than a partial adapter list.
-                    cached=hostileAdapter?new Snapshot():Select(candidates);
+                    cached=adapterFailed?new Snapshot():Select(candidates);
                 }
                 catch { cached=new Snapshot(); }
                 // The timestamp is also set after a failure, so a failed capture is reused for the
@@ -196,7 +196,7 @@ namespace PcCheck
             // OR adds TLS 1.2 and keeps the protocols that are already enabled.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             Uploader.LoadConfig();
-            if (!Handoff.Arrive(args, "1.0.68", Handoff.OpenTrusted)) return 0;
+            if (!Handoff.Arrive(args, Updater.Current, Handoff.OpenTrusted)) return 0;
 
             if (Array.IndexOf(args,"/agent") >= 0) { if (Checks.IsAdmin) Environment.CurrentDirectory = Secure.SystemDir; Agent.RunBlocking(); return 0; }
 
