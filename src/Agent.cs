@@ -152,8 +152,8 @@ namespace PcCheck
             string t = line.Trim();
             if (t.StartsWith(Handoff.UpdatePrefix, StringComparison.Ordinal))
             {
-                string no = Handoff.Refusal(Checks.IsAdmin, MainForm.Testing, Diskless.HardwareOn);
-                if (no != null) { code = 1; return no; }
+                string refusal = Handoff.Refusal(Checks.IsAdmin, MainForm.Testing, Diskless.HardwareOn);
+                if (refusal != null) { code = 1; return refusal; }
                 // A malformed command reaches the installer's own check (FAIL BADARGS). Nothing
                 // stops an update once begun: closing the window ends the process anyway.
                 Match m = Handoff.UpdateRx.Match(t);
@@ -162,9 +162,9 @@ namespace PcCheck
             }
             if (t == Uninstaller.Cmd)
             {
-                string no = Uninstaller.Refusal(Checks.IsAdmin, MainForm.Testing, Diskless.HardwareOn,
+                string refusal = Uninstaller.Refusal(Checks.IsAdmin, MainForm.Testing, Diskless.HardwareOn,
                     Checks.IsWindowsPE || InstallerEnv.PeBySystemDir());
-                if (no != null) { code = 1; return no; }
+                if (refusal != null) { code = 1; return refusal; }
                 return Uninstaller.Run(UninstallEnv.Production(), out code);
             }
             if (t.StartsWith(AutoRun.Cmd, StringComparison.Ordinal))

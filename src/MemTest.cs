@@ -19,7 +19,7 @@ namespace PcCheck
         // 한 번에 잡는 메모리 조각 — 조각마다 중지 요청을 확인한다.
         internal const long Chunk = 64L * 1024 * 1024;
         internal static readonly string[] Patterns = { "0101", "1010", "주소", "난수" };
-        const int WhereLimit = 20;
+        internal const int WhereLimit = 20;
 
         // OS가 보고하는 전체·여유 물리 메모리 (바이트)
         internal static bool Status(out long total, out long avail)

@@ -19,7 +19,7 @@ namespace PcCheck
 
         static string Exe { get { return Path.Combine(Path.Combine(Secure.ProgramFiles, "RustDesk"), "rustdesk.exe"); } }
         // 서비스(LocalService)가 읽는 설정 파일
-        static string Options { get { return Path.Combine(Secure.WindowsDir, @"ServiceProfiles\LocalService\AppData\Roaming\RustDesk\config\RustDesk2.toml"); } }
+        static string ConfigFile { get { return Path.Combine(Secure.WindowsDir, @"ServiceProfiles\LocalService\AppData\Roaming\RustDesk\config\RustDesk2.toml"); } }
 
         // 화면 스레드에서 부르므로 파일 확인만 한다.
         internal static bool IsInstalled() { return File.Exists(Exe); }
@@ -27,8 +27,8 @@ namespace PcCheck
         // RustDesk 에 설정된 중계(rendezvous) 서버, 없으면 "".
         internal static string CurrentServer()
         {
-            if (!File.Exists(Options)) return "";
-            Match m = Regex.Match(File.ReadAllText(Options), @"^custom-rendezvous-server\s*=\s*'([^']*)'", RegexOptions.Multiline);
+            if (!File.Exists(ConfigFile)) return "";
+            Match m = Regex.Match(File.ReadAllText(ConfigFile), @"^custom-rendezvous-server\s*=\s*'([^']*)'", RegexOptions.Multiline);
             return m.Success ? m.Groups[1].Value : "";
         }
 

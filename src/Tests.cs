@@ -65,9 +65,9 @@ namespace PcCheck
             var shared = new long[sharedMB * 131072];
             var work = new CpuWorkloads[n];
             for (int i = 0; i < n; i++) work[i] = new CpuWorkloads(shared, i, n);
-            var L = new CpuLoad { Errs = new int[n * 5], IntRuns = new long[n] };
+            var load = new CpuLoad { Errs = new int[n * 5], IntRuns = new long[n] };
             bool refBad;
-            string refNote = CpuReference(work, L, out refBad);
+            string refNote = CpuReference(work, load, out refBad);
 
             // 단계 길이: 빠름(3분 미만)은 모든 코어만. 표준·정밀은 한 코어씩(코어마다 1~10초) → 모든 코어 → 부하 반복(1/6)
             bool full = seconds >= 180;
@@ -83,7 +83,7 @@ namespace PcCheck
             for (int i = 0; i < n; i++)
             {
                 int me = i;
-                var t = new Thread(() => CpuWorker(me, L, work[me], fault)) { IsBackground = true };
+                var t = new Thread(() => CpuWorker(me, load, work[me], fault)) { IsBackground = true };
                 t.Start();
                 threads.Add(t);
             }
@@ -106,7 +106,7 @@ namespace PcCheck
                         long wait = mark - sw.ElapsedMilliseconds;
                         if (wait > 0 && ct.WaitHandle.WaitOne((int)wait)) return null;
                         long runs = 0, ms = sw.ElapsedMilliseconds;
-                        for (int i = 0; i < n; i++) runs += Interlocked.Read(ref L.IntRuns[i]);
+                        for (int i = 0; i < n; i++) runs += Interlocked.Read(ref load.IntRuns[i]);
                         string src;
                         var s = new CpuSample { Score = (runs - lastRuns) * unit * 1000 / Math.Max(1, ms - lastMs), ClockMHz = clk.Read(), TempC = Checks.CpuTemp(out src) };
                         lastRuns = runs; lastMs = ms;
@@ -121,19 +121,19 @@ namespace PcCheck
 
                     if (full)
                     {
-                        L.Phase = 0;
+                        load.Phase = 0;
                         foreach (int i in reps)
                         {
                             if (halt()) break;
-                            L.Only = i;
-                            long r0 = Interlocked.Read(ref L.IntRuns[i]), t0 = sw.ElapsedMilliseconds;
+                            load.Only = i;
+                            long r0 = Interlocked.Read(ref load.IntRuns[i]), t0 = sw.ElapsedMilliseconds;
                             int s = 0;
                             while (s < per && !halt() && tick("한 코어씩: 논리 CPU " + i) != null) s++;
-                            if (s == per) rate[i] = (Interlocked.Read(ref L.IntRuns[i]) - r0) * unit * 1000 / (sw.ElapsedMilliseconds - t0);
+                            if (s == per) rate[i] = (Interlocked.Read(ref load.IntRuns[i]) - r0) * unit * 1000 / (sw.ElapsedMilliseconds - t0);
                         }
                     }
-                    L.Only = -1;
-                    L.Phase = 1;
+                    load.Only = -1;
+                    load.Phase = 1;
                     // Thermal gets only these samples: single-core boost and idle seconds would
                     // read as a drop between early and late.
                     for (int s = 1; s <= allSecs && !halt(); s++)
@@ -143,17 +143,17 @@ namespace PcCheck
                         x.Sec = s;
                         all.Add(x);
                     }
-                    if (full) L.Phase = 2;
+                    if (full) load.Phase = 2;
                     for (int s = 0; s < pulse && !halt(); s++)
                     {
-                        L.Off = s % 2 == 1;
+                        load.Off = s % 2 == 1;
                         if (tick("부하 반복 (1초 켜기/끄기)") == null) break;
                     }
                 }
             }
             finally
             {
-                L.Stop = true;
+                load.Stop = true;
                 foreach (var t in threads) t.Join();
             }
 
@@ -165,7 +165,7 @@ namespace PcCheck
             if (bg != null) rows.Add(bg);
             CpuSweep sweep = full ? CpuJudge.Sweep(g, rate, coreOf, eff, per) : null;
             if (sweep != null) rows.Add(sweep.Row);
-            CpuAccuracy acc = CpuJudge.Accuracy(g, L.Errs, n, coreOf, L.Pinned == n, sharedMB, ran, refBad, refNote, L.FirstError, stopped, L.PhaseErr);
+            CpuAccuracy acc = CpuJudge.Accuracy(g, load.Errs, n, coreOf, load.Pinned == n, sharedMB, ran, refBad, refNote, load.FirstError, stopped, load.PhaseErr);
             rows.Add(acc.Row);
             // 테스트 중 Windows에 기록된 하드웨어 오류 (이벤트 로그를 못 읽으면 -1)
             int whea;
@@ -222,34 +222,34 @@ namespace PcCheck
         }
 
         // 부하 스레드 하나: 자기 논리 CPU에 묶고, 켜져 있는 동안 다섯 연산을 돌아가며 기준값과 비교한다.
-        static void CpuWorker(int i, CpuLoad L, CpuWorkloads w, Func<int, int, ulong, ulong> fault)
+        static void CpuWorker(int i, CpuLoad load, CpuWorkloads w, Func<int, int, ulong, ulong> fault)
         {
-            if (PinTo(i)) Interlocked.Increment(ref L.Pinned);
+            if (PinTo(i)) Interlocked.Increment(ref load.Pinned);
             int k = 0;
-            while (!L.Stop)
+            while (!load.Stop)
             {
-                int ph = L.Phase;
-                if (ph < 0 || L.Off || (ph == 0 && L.Only != i)) { Thread.Sleep(5); continue; }
+                int ph = load.Phase;
+                if (ph < 0 || load.Off || (ph == 0 && load.Only != i)) { Thread.Sleep(5); continue; }
                 bool bad;
                 try
                 {
                     ulong v = w.Run(k);
                     if (fault != null) v = fault(i, k, v);
-                    bad = L.RefOk[k] && v != L.Ref[k];
+                    bad = load.RefOk[k] && v != load.Ref[k];
                 }
                 catch (Exception e)
                 {
                     bad = true;
-                    Interlocked.CompareExchange(ref L.FirstError, "논리 CPU " + i + " " + CpuWorkloads.Names[k] + ": " + e.Message, null);
+                    Interlocked.CompareExchange(ref load.FirstError, "논리 CPU " + i + " " + CpuWorkloads.Names[k] + ": " + e.Message, null);
                 }
-                if (bad) { Interlocked.Increment(ref L.Errs[i * 5 + k]); Interlocked.Increment(ref L.PhaseErr[ph]); }
-                if (k == 0) Interlocked.Increment(ref L.IntRuns[i]);
+                if (bad) { Interlocked.Increment(ref load.Errs[i * 5 + k]); Interlocked.Increment(ref load.PhaseErr[ph]); }
+                if (k == 0) Interlocked.Increment(ref load.IntRuns[i]);
                 k = (k + 1) % 5;
             }
         }
 
         // 기준값: 논리 CPU 최대 세 개에서 동시에 한 번씩 돌려 연산마다 다수결. 코어끼리 다르면 그 설명을 돌려준다.
-        static string CpuReference(CpuWorkloads[] work, CpuLoad L, out bool refBad)
+        static string CpuReference(CpuWorkloads[] work, CpuLoad load, out bool refBad)
         {
             int m = Math.Min(3, work.Length);
             var got = new ulong?[m, 5];   // null: 그 연산이 예외로 끝남 (투표 없음)
@@ -268,8 +268,8 @@ namespace PcCheck
                 if (votes.Count != 1 || votes[0].Count() < m) differ.Add(CpuWorkloads.Names[k]);
                 // A majority needs more than half of all the CPUs asked. Without one, that kind is
                 // not checked.
-                L.RefOk[k] = votes.Count > 0 && votes[0].Count() * 2 > m;
-                if (L.RefOk[k]) L.Ref[k] = votes[0].Key; else refBad = true;
+                load.RefOk[k] = votes.Count > 0 && votes[0].Count() * 2 > m;
+                if (load.RefOk[k]) load.Ref[k] = votes[0].Key; else refBad = true;
             }
             return differ.Count == 0 ? null : "기준값 계산에서 코어마다 결과가 다름: " + string.Join("·", differ);
         }
@@ -408,11 +408,11 @@ namespace PcCheck
             var rows = new List<Row>();
             var issues = new List<KeyValuePair<St, string>>();
             St st; string why;
-            Row target0 = GpuJudge.Target(g, target, gl.Renderer);
-            if (target0 != null)
+            Row targetRow = GpuJudge.Target(g, target, gl.Renderer);
+            if (targetRow != null)
             {
-                rows.Add(target0);
-                issues.Add(new KeyValuePair<St, string>(St.Warn, target0.Value.Substring(0, target0.Value.IndexOf(" — "))));
+                rows.Add(targetRow);
+                issues.Add(new KeyValuePair<St, string>(St.Warn, targetRow.Value.Substring(0, targetRow.Value.IndexOf(" — "))));
             }
             if (full)
             {
@@ -688,13 +688,13 @@ namespace PcCheck
 
             // 표면·임의 읽기 — 섹터 단위로 맞춘 위치와 길이
             int sector = t.Sector > 0 ? t.Sector : 512;
-            int blk = BlockMax / sector * sector, rnd = Math.Max(4096 / sector, 1) * sector;
+            int blk = BlockMax / sector * sector, rndBlock = Math.Max(4096 / sector, 1) * sector;
             string surfaceWhy = null, randomText = null;
             var failAt = new List<string>();
             int surfaceDone = 0, rndDone = 0;
             double rndSum = 0;
             int err;
-            using (RawDisk raw = RawDisk.Open(@"\\.\PhysicalDrive" + t.Number, Math.Max(blk, rnd), out err))
+            using (RawDisk raw = RawDisk.Open(@"\\.\PhysicalDrive" + t.Number, Math.Max(blk, rndBlock), out err))
             {
                 long size = raw == null ? 0 : t.Size > 0 ? t.Size : raw.Length();
                 if (raw == null) surfaceWhy = "디스크를 열지 못함 (" + (err == 5 ? "관리자 권한 필요" : "오류 " + err) + ")";
@@ -730,15 +730,15 @@ namespace PcCheck
                     for (int i = 0; i < RandomN && !ct.IsCancellationRequested && sw.Elapsed.TotalSeconds < PhaseSec; i++, rndDone++)
                     {
                         if (progress != null) progress(50 + i * 10 / RandomN, "임의 읽기 검사 중... " + i + "/" + RandomN);
-                        long at = (long)(rng.NextDouble() * ((size - rnd) / rnd)) * rnd;
+                        long at = (long)(rng.NextDouble() * ((size - rndBlock) / rndBlock)) * rndBlock;
                         double ms;
-                        if (!raw.Read(at, rnd, out ms)) { s.RndFails++; continue; }
+                        if (!raw.Read(at, rndBlock, out ms)) { s.RndFails++; continue; }
                         rndSum += ms;
                         s.RndMaxMs = Math.Max(s.RndMaxMs, ms);
                     }
                     s.HasRandom = rndDone > 0;
                     if (rndDone > s.RndFails) s.RndAvgMs = rndSum / (rndDone - s.RndFails);
-                    if (s.HasRandom) randomText = rndDone + "회 × " + rnd / 1024 + "KB · 평균 " + (double.IsNaN(s.RndAvgMs) ? "-" : s.RndAvgMs.ToString("0.0"))
+                    if (s.HasRandom) randomText = rndDone + "회 × " + rndBlock / 1024 + "KB · 평균 " + (double.IsNaN(s.RndAvgMs) ? "-" : s.RndAvgMs.ToString("0.0"))
                         + "ms · 최대 " + s.RndMaxMs.ToString("0.0") + "ms · 실패 " + s.RndFails;
                 }
             }
@@ -833,7 +833,7 @@ namespace PcCheck
                         if (ct.IsCancellationRequested) return null;
                         if (progress != null) progress(80 + (int)(b * 20 / blocks), "임시 파일 다시 읽는 중... " + Checks.Size(b * block) + " / " + Checks.Size(blocks * block));
                         double ms;
-                        if (!r.Read(b * block, block, out ms)) { bad += block / 8; if (where.Count < 20) where.Add("오프셋 " + (b * block).ToString("N0") + " · 읽기 실패 (오류 " + r.LastError + ")"); continue; }
+                        if (!r.Read(b * block, block, out ms)) { bad += block / 8; if (where.Count < MemTest.WhereLimit) where.Add("오프셋 " + (b * block).ToString("N0") + " · 읽기 실패 (오류 " + r.LastError + ")"); continue; }
                         unsafe { bad += MemTest.Compare((ulong*)r.Buffer, block / 8, 3, 0x9E3779B97F4A7C15UL * (ulong)(b + 1), b * block, where); }
                     }
                 }
@@ -858,9 +858,8 @@ namespace PcCheck
             if (!Uploader.Configured)
                 return new List<Row> { new Row(Groups.Test, "인터넷 속도", "측정 불가 — 서버 설정 없음 (pccheck-server.ini)", St.Info) };
             var rows = new List<Row>();
-            Func<long, Action<long>, CancellationToken, long> down = Uploader.Download, up = Uploader.Upload;
-            rows.Add(Transfer("다운로드 속도", down, 200L << 20, 0, progress, ct));
-            if (!ct.IsCancellationRequested) rows.Add(Transfer("업로드 속도", up, 100L << 20, 50, progress, ct));
+            rows.Add(Transfer("다운로드 속도", Uploader.Download, 200L << 20, 0, progress, ct));
+            if (!ct.IsCancellationRequested) rows.Add(Transfer("업로드 속도", Uploader.Upload, 100L << 20, 50, progress, ct));
             return rows;
         }
 
