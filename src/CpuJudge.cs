@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
-using System.Web.Script.Serialization;
-using System.Management;
-using Microsoft.Win32;
 
 namespace PcCheck
 {

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Text;
 using System.Diagnostics;
 using System.Threading;
-using System.Management;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Media;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
-using System.ServiceProcess;
 
 namespace PcCheck {
  // ============================================================ GL 스트레스

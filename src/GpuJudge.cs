@@ -1,17 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.IO.Compression;
-using System.Management;
-using System.Text;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Linq;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
 
 namespace PcCheck
 {

@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.Management;
-using System.ServiceProcess;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
 
 namespace PcCheck {
     // ===========================================================

@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
-using System.Drawing;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows.Forms;
 
 namespace PcCheck
 {

@@ -1,21 +1,15 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
-using System.Drawing;
 using System.Management;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Net;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Web;
-using System.Web.Script.Serialization;
 
 namespace PcCheck
 {

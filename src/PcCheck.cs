@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Threading;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.Management;
-using System.Runtime.InteropServices;
-using System.ServiceProcess;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace PcCheck {
     // ================================================================

@@ -3,7 +3,6 @@
 // WQL is evaluated over the instances in $PCC_MACHINE/wmi.json (namespace → class → instances),
 // Win32_Process lists this machine's running processes (/proc), and the few methods the program
 // invokes are carried out on those instances.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
