@@ -1908,10 +1908,8 @@ namespace PcCheck
                     {
                         n++;
                         if (e.TimeCreated != null && (newest == null || e.TimeCreated.Value > newest.Value)) newest = e.TimeCreated;
-                        string k = "?";
                         string desc = Describe(e);
-                        Match m = DiskNumRx.Match(desc ?? "");
-                        if (m.Success) k = m.Groups.Cast<Group>().Skip(1).First(x => x.Success).Value;
+                        string k = DiskNumberOf(desc);
                         int c; counts.TryGetValue(k, out c); counts[k] = c + 1;
                         StringBuilder sb;
                         if (!snippets.TryGetValue(k, out sb)) snippets[k] = sb = new StringBuilder();
